@@ -17,7 +17,12 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
         CONTAINSPDF,
         CONTAINSMEDIAANDPDF,
         OUTOFMEMORY,
-        CHANGEDDOCUMENT
+        CHANGEDDOCUMENT,
+        MODIFIED_FILE,
+        NOTFOUND,
+        OUTFILE_CANNOT_BE_WRITTEN,
+        UNKNOWN_ERROR,
+        ExceptionTargetInvalidData
     }
 
     public enum ReturnCodes
@@ -47,18 +52,6 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
         void Output(String message);
         void Warning(String warning);
         void Image(String image);
-    }
-
-    /// <summary>
-    /// Per-sheet frozen pane range; the Excel importer reads only frozenRowEnd, taken as the number
-    /// of header rows.
-    /// </summary>
-    public struct Frozen
-    {
-        public int frozenRowStart;
-        public int frozenRowEnd;
-        public int frozenColStart;
-        public int frozenColEnd;
     }
 
     public enum RENVETIXExportFormats {

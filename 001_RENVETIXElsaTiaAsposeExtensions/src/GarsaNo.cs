@@ -424,7 +424,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                             {
                                 string cleaned = currentNode.InnerHtml;
                                 string rexformat;
-                                if (timestampFormat == TimestampFormat.ElsaTia)
+                                if (timestampFormat == TimestampFormat.F4)
                                 {
                                     rexformat = "#\\d\\d\\:\\d\\d\\:\\d\\d-\\d#";
                                 }

@@ -22,6 +22,75 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
         }
         
         /// <summary>
+        /// Converts infile to HTML at outfile, with its images written into outDir and working
+        /// files in tempDir. Every image passes through ConvertImage first. Failures are reported to
+        /// the callback and give false.
+        /// </summary>
+        public bool Convert(string infile, string outfile, string tempDir, string outDir)
+        {
+            try
+            {
+                Aspose.Words.LoadOptions loadOptions = new Aspose.Words.LoadOptions();
+                loadOptions.Password = Password;
+                loadOptions.WarningCallback = new HandleDocumentsWarning();
+                Aspose.Words.Document doc = new Aspose.Words.Document(infile, loadOptions);
+
+                // An image that ConvertImage cannot redraw counts as missing and stays as it was.
+                uint missingImages = 0;
+                int imageAmount = 0;
+                foreach (Aspose.Words.Drawing.Shape shape in doc.GetChildNodes(Aspose.Words.NodeType.Shape, true))
+                {
+                    if (!shape.HasImage)
+                        continue;
+                    imageAmount++;
+                    using (Bitmap converted = ConvertImage(shape.ImageData))
+                    {
+                        if (converted == null)
+                            missingImages++;
+                        else
+                            shape.ImageData.SetImage(converted);
+                    }
+                }
+
+                CallbackHandler handler = new CallbackHandler();
+                handler.SetCallbackConverter(CallbackReceiver);
+                Aspose.Words.Saving.HtmlSaveOptions saveOptions = new Aspose.Words.Saving.HtmlSaveOptions();
+                saveOptions.ImagesFolder = outDir;
+                saveOptions.TempFolder = tempDir;
+                saveOptions.ImageSavingCallback = handler;
+                saveOptions.DocumentPartSavingCallback = handler;
+                doc.WarningCallback = handler;
+                doc.Save(outfile, saveOptions);
+
+                CheckRaw(outfile);
+                createFeedback(0, 0, missingImages, 0, imageAmount);
+                return true;
+            }
+            catch (Aspose.Words.IncorrectPasswordException)
+            {
+                if (CallbackReceiver != null)
+                    CallbackReceiver.Exception(Exceptions.PROTECTED);
+            }
+            catch (Aspose.Words.UnsupportedFileFormatException)
+            {
+                if (CallbackReceiver != null)
+                    CallbackReceiver.Exception(Exceptions.UNKNOWNFORMAT);
+            }
+            catch (OutOfMemoryException)
+            {
+                if (CallbackReceiver != null)
+                    CallbackReceiver.Exception(Exceptions.OUTOFMEMORY);
+            }
+            catch (Exception e)
+            {
+                Helper.WriteExceptionData(e, infile, outDir, Logpath);
+                if (CallbackReceiver != null)
+                    CallbackReceiver.Exception(Exceptions.CANTPARSE);
+            }
+            return false;
+        }
+
+        /// <summary>
         /// Every call prepends another doctype, so calling it twice gives two. Reading uses
         /// Encoding.Default unless the file has a byte order mark; the rewrite is always UTF-8.
         /// </summary>

@@ -3,6 +3,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
+using LoadOptions = Aspose.Cells.LoadOptions;
 
 namespace RENVETIX.ElsaTia.AsposeExtensions
 {

@@ -6,7 +6,6 @@ using Aspose.Words.Drawing;
 using Aspose.Words;
 
 using RENVETIX.ElsaTia.AsposeExtensions;
-using Aspose.Words.Drawing.Charts;
 using System.Collections.Generic;
 using HtmlAgilityPack;
 using System.Globalization;

@@ -1,5 +1,4 @@
 using Aspose.Cells;
-using RENVETIX.ElsaTia.CS_Tools;
 using System;
 using System.Drawing;
 using System.IO;

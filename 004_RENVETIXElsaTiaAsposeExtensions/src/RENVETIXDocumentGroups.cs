@@ -108,7 +108,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             CurrentItem = new RENVETIXDocumentGroupItem();
             //............................
             if (this.CallbackReceiver != null)
-                this.CallbackReceiver.Done(Actions.IMPORTING);
+                this.CallbackReceiver.Done(1);
             //............................
             return true;
         }

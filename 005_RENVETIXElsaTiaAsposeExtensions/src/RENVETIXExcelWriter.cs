@@ -1234,7 +1234,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                             // are still fitted and saved below.
                             if (CallbackReceiver != null)
                             {
-                                CallbackReceiver.Exception(Exceptions.ExceptionSourceXMLFault, e.Message);
+                                CallbackReceiver.Exception(Exceptions.XMLMALFORMED, e.Message);
                             }
                         }
                         finally

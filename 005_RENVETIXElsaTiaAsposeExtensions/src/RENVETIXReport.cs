@@ -1,9 +1,6 @@
 using Aspose.Cells;
 using Aspose.Words;
 using Aspose.Words.Drawing;
-using Aspose.Words.Fields;
-using Aspose.Words.Reporting;
-using HtmlConverter;
 
 namespace RENVETIX.ElsaTia.AsposeExtensions
 {

@@ -201,7 +201,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                     // for the more specific type.
                     String message = "out of memory error:" + outfile;
                     if (CallbackReceiver != null) { 
-                        CallbackReceiver.Exception(Exceptions.ENGINE_OUT_OF_MEMORY);
+                        CallbackReceiver.Exception(Exceptions.OUTOFMEMORY);
                     } else {
                         Console.WriteLine(message);
                         Console.WriteLine(ex.Message);

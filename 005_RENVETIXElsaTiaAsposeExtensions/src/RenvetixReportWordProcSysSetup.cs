@@ -1,12 +1,9 @@
 using Aspose.Cells;
 using Aspose.Words;
 using Aspose.Words.Drawing;
-using Aspose.Words.Fields;
-using Aspose.Words.Reporting;
 using System;
 using System.Drawing;
 using DrawingImage = System.Drawing.Image; // beware: can get confused with Aspose.Words.Drawing
-using HtmlConverter;
 using SysImage = System.Drawing.Image;
 
 namespace RENVETIX.ElsaTia.AsposeExtensions

@@ -77,7 +77,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                 catch (OutOfMemoryException ex) {
                     String message = "out of memory error:" + docOutFile;
                     if (CallbackReceiver != null) {
-                        CallbackReceiver.Exception(Exceptions.ENGINE_OUT_OF_MEMORY);
+                        CallbackReceiver.Exception(Exceptions.OUTOFMEMORY);
                     } else {
                         Logger.LogError(message);
                         Logger.LogError(ex.Message);

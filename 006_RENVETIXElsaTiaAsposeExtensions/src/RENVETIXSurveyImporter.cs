@@ -134,7 +134,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                 // error ends the conversion silently.
                 if (ce.Message == "Please provide password for the Workbook file." && CallbackReceiver != null)
                 {
-                    CallbackReceiver.Exception(Exceptions.NEEDS_PASSWORD);
+                    CallbackReceiver.Exception(Exceptions.PROTECTED);
                 }
                 return;
             }
@@ -145,7 +145,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             // here, after loading finishes.
             if (CurrentRow > 0 && IsValidRow) CurrentPD.Export(Outdir);
             if (CallbackReceiver != null)
-                CallbackReceiver.Status(Status.ALLDONE);
+                CallbackReceiver.Status((int)ReturnCodes.COMPLETED);
         }
 
         public int GetCellCount { get { return CellCount; } }

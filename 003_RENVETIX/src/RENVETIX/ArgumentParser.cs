@@ -13,7 +13,7 @@ namespace RENVETIX
     {
         private string Command;
         private char Separator = DefaultSeparator;
-        private ElsaTia.AsposeExtensions.SpreadSheetFormats SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.XLS97;
+        private ElsaTia.AsposeExtensions.SpreadSheetFormats SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.EXCEL;
         private const char DefaultSeparator = ';';
         private RENVETIXExportFormats ExportFormat;
         private RENVETIXDocFormats DocumentFormat;
@@ -41,7 +41,7 @@ namespace RENVETIX
 
         public ArgumentParser(ConverterCallback converterCallback = null)
         {
-            Callback = converterCallback ?? new ConverterCallback("Commandline", RENVETIXVerbosityLevel.Debug);
+            Callback = converterCallback ?? new ConverterCallback("Commandline", RENVETIXVerbosityLevel.TOTAL);
         }
 
         /// <summary>
@@ -100,24 +100,24 @@ namespace RENVETIX
                 switch (key)
                 {
                     case "survey":
-                        result.ExportFormat = RENVETIXExportFormats.Survey;
+                        result.ExportFormat = RENVETIXExportFormats.SURVEY;
                         // Only the first character of the value becomes the separator. An empty
                         // value such as "survey=" makes value[0] throw an index exception.
                         result.Separator = value?[0] ?? DefaultSeparator;
                         result.Command = "convert";
                         break;
                     case "importcodebook":
-                        result.ExportFormat = RENVETIXExportFormats.Codebook;
+                        result.ExportFormat = RENVETIXExportFormats.CODEBOOK;
                         result.Separator = value?[0] ?? DefaultSeparator;
                         result.Command = "convert";
                         break;
                     case "importdocumentgroups":
-                        result.ExportFormat = RENVETIXExportFormats.DocumentGroups;
+                        result.ExportFormat = RENVETIXExportFormats.DOCUMENTGROUPS;
                         result.Separator = value?[0] ?? DefaultSeparator;
                         result.Command = "convert";
                         break;
                     case "importexcel":
-                        result.ExportFormat = RENVETIXExportFormats.ImportExcel;
+                        result.ExportFormat = RENVETIXExportFormats.EXCELIMPORT;
                         result.Separator = value?[0] ?? DefaultSeparator;
                         result.Command = "convert";
                         break;
@@ -145,69 +145,69 @@ namespace RENVETIX
                         // Output paths arrive URL-encoded, so spaces and special characters
                         // survive the command line. For example, "a%20b.xls" becomes "a b.xls".
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
-                        result.ExportFormat = RENVETIXExportFormats.Excel;
-                        result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.XLS97;
+                        result.ExportFormat = RENVETIXExportFormats.REPORTEXCEL;
+                        result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.EXCEL;
                         result.Command = "convert";
                         break;
                     case "writeexcelxml":
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
-                        result.ExportFormat = RENVETIXExportFormats.Excel;
-                        result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.XML;
+                        result.ExportFormat = RENVETIXExportFormats.REPORTEXCEL;
+                        result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.EXCELXML;
                         result.Command = "convert";
                         break;
                     case "writeopenoffice":
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
-                        result.ExportFormat = RENVETIXExportFormats.Excel;
-                        result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.ODS;
+                        result.ExportFormat = RENVETIXExportFormats.REPORTEXCEL;
+                        result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.OPENOFFICE;
                         result.Command = "convert";
                         break;
                     case "writecsv":
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
-                        result.ExportFormat = RENVETIXExportFormats.Excel;
+                        result.ExportFormat = RENVETIXExportFormats.REPORTEXCEL;
                         result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.CSV;
                         result.Command = "convert";
                         break;
                     case "exportdoc":
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
-                        result.ExportFormat = RENVETIXExportFormats.Export;
-                        result.DocumentFormat = RENVETIXDocFormats.Word97;
+                        result.ExportFormat = RENVETIXExportFormats.REPORTWORD;
+                        result.DocumentFormat = RENVETIXDocFormats.REPORTDOC;
                         result.Command = "convert";
                         break;
                     case "exportdocx":
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
-                        result.ExportFormat = RENVETIXExportFormats.Export;
-                        result.DocumentFormat = RENVETIXDocFormats.Word2007;
+                        result.ExportFormat = RENVETIXExportFormats.REPORTWORD;
+                        result.DocumentFormat = RENVETIXDocFormats.REPORTDOCX;
                         result.Command = "convert";
                         break;
                     case "exporthtml":
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
-                        result.ExportFormat = RENVETIXExportFormats.Export;
-                        result.DocumentFormat = RENVETIXDocFormats.HTML;
+                        result.ExportFormat = RENVETIXExportFormats.REPORTWORD;
+                        result.DocumentFormat = RENVETIXDocFormats.REPORTHTML;
                         result.Command = "convert";
                         break;
                     case "exportopenoffice":
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
-                        result.ExportFormat = RENVETIXExportFormats.Export;
-                        result.DocumentFormat = RENVETIXDocFormats.ODT;
+                        result.ExportFormat = RENVETIXExportFormats.REPORTWORD;
+                        result.DocumentFormat = RENVETIXDocFormats.REPORTOPENOFFICE;
                         result.Command = "convert";
                         break;
                     case "exportpdf":
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
-                        result.ExportFormat = RENVETIXExportFormats.Export;
-                        result.DocumentFormat = RENVETIXDocFormats.PDF;
+                        result.ExportFormat = RENVETIXExportFormats.REPORTWORD;
+                        result.DocumentFormat = RENVETIXDocFormats.REPORTPDF;
                         result.Command = "convert";
                         break;
                     case "converthtmlto":
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
-                        result.ExportFormat = RENVETIXExportFormats.Converthtmlto;
+                        result.ExportFormat = RENVETIXExportFormats.DOCXEXPORT;
                         result.Command = "convert";
                         break;
                     case "adocf4":
-                        result.ExportFormat = RENVETIXExportFormats.AdocF4;
+                        result.ExportFormat = RENVETIXExportFormats.F4;
                         result.Command = "convert";
                         break;
                     case "epub":
-                        result.ExportFormat = RENVETIXExportFormats.Epub;
+                        result.ExportFormat = RENVETIXExportFormats.EPUB;
                         result.Command = "convert";
                         break;
                     
@@ -223,8 +223,8 @@ namespace RENVETIX
             if (result.Command == null && result.SourceFile != null)
             {
                 result.ExportFormat = default(RENVETIXExportFormats);
-                result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.XLS97;
-                result.DocumentFormat = RENVETIXDocFormats.Word97;
+                result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.EXCEL;
+                result.DocumentFormat = RENVETIXDocFormats.REPORTDOC;
                 result.Command = "convert";
             }
             // Unreachable as null here in practice, since the block above always sets Command when
@@ -264,14 +264,14 @@ namespace RENVETIX
             var separator = $"{Separator}";
             var convertChain = new Dictionary<RENVETIXExportFormats, Action>
             {
-                { RENVETIXExportFormats.Survey, () => converter.ImportSurvey(SourceFile, separator, EncodingString) },
-                { RENVETIXExportFormats.Codebook, () => converter.ImportCodebook(SourceFile, separator) },
-                { RENVETIXExportFormats.ImportExcel, () => converter.ImportExcel(SourceFile, separator) },
-                { RENVETIXExportFormats.Excel, () => converter.ExportExcel(SourceFile, OutFileName, (int) SpreadSheetFormat, separator) },
-                { RENVETIXExportFormats.AdocF4, () => converter.ImportF4(SourceFile) },
-                { RENVETIXExportFormats.Export, () => converter.ExportWord(SourceFile, OutFileName, (int) DocumentFormat) },
-                { RENVETIXExportFormats.Converthtmlto, () => converter.ConvertToWord(SourceFile, OutFileName)},
-                { RENVETIXExportFormats.DocumentGroups, () => converter.ImportDocumentGroups(SourceFile, separator) },
+                { RENVETIXExportFormats.SURVEY, () => converter.ImportSurvey(SourceFile, separator, EncodingString) },
+                { RENVETIXExportFormats.CODEBOOK, () => converter.ImportCodebook(SourceFile, separator) },
+                { RENVETIXExportFormats.EXCELIMPORT, () => converter.ImportExcel(SourceFile, separator) },
+                { RENVETIXExportFormats.REPORTEXCEL, () => converter.ExportExcel(SourceFile, OutFileName, (int) SpreadSheetFormat, separator) },
+                { RENVETIXExportFormats.F4, () => converter.ImportF4(SourceFile) },
+                { RENVETIXExportFormats.REPORTWORD, () => converter.ExportWord(SourceFile, OutFileName, (int) DocumentFormat) },
+                { RENVETIXExportFormats.DOCXEXPORT, () => converter.ConvertToWord(SourceFile, OutFileName)},
+                { RENVETIXExportFormats.DOCUMENTGROUPS, () => converter.ImportDocumentGroups(SourceFile, separator) },
             };
 
             // Version info is logged before every conversion so the log records library versions.
@@ -311,7 +311,7 @@ namespace RENVETIX
         /// <summary>
         /// verbosityLevel is not stored. Output is gated only by the global Logger.VerbosityLevel.
         /// </summary>
-        public ConverterCallback(string identifier, RENVETIXVerbosityLevel verbosityLevel = RENVETIXVerbosityLevel.Debug)
+        public ConverterCallback(string identifier, RENVETIXVerbosityLevel verbosityLevel = RENVETIXVerbosityLevel.TOTAL)
         {
             Identifier = identifier;
         }
@@ -321,7 +321,7 @@ namespace RENVETIX
             ExceptionCode = (int) converterException;
             // Exceptions are printed at any verbosity above None, but url, status, warning and
             // progress lines need more than Silent.
-            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.None)
+            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.SILENT)
                 Output($"exception:{ExceptionCode}");
         }
 
@@ -329,41 +329,41 @@ namespace RENVETIX
         {
             ExceptionCode = (int) converterException;
             ExceptionInfo = info;
-            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.None)
+            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.SILENT)
                 Output($"exceptionInfo:{ExceptionInfo}");
         }
 
         public void Url(string urlstring)
         {
             TargetFilePath = urlstring;
-            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.Silent)
+            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.ERROR)
                 Output($"url:{urlstring}");
         }
         public void Status(int status)
         {
             StatusCode = status;
-            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.Silent)
+            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.ERROR)
                 Output($"return:{StatusCode}");
         }
 
         public void Warning(string warning)
         {
             Warnings.Add(warning);
-            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.Silent)
+            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.ERROR)
                 Output($"warning:{warning}");
         }
 
         public void Image(string image)
         {
             AdditionalFiles.Add(image);
-            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.Silent)
+            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.ERROR)
                 Output($"image:{image}");
         }
 
         public virtual void SetMaxProgress(int max)
         {
             MaxFilesToProcess = max;
-            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.Silent)
+            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.ERROR)
                 Output($"max:{MaxFilesToProcess}");
         }
 
@@ -373,13 +373,13 @@ namespace RENVETIX
         public virtual void Done(int done)
         {
             FilesProcessed++;
-            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.Silent)
+            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.ERROR)
                 Output($"done:{done}");
         }
 
         public virtual void Output(string message)
         {
-            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.None)
+            if (Logger.VerbosityLevel > RENVETIXVerbosityLevel.SILENT)
                 Console.WriteLine($"∞{DateTime.Now.ToString(System.Globalization.CultureInfo.InvariantCulture)} {message}");
         }
 

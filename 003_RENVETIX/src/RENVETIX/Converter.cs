@@ -184,7 +184,7 @@ namespace RENVETIX
                 application = Application,
                 applicationVersion = ApplicationVersion,
                 originalFile = sourceFile,
-                Logpath = LogPath
+                Logpath = LogPath ?? string.Empty
             };
             if (password != null)
                 htmlConverter.Password = password;
