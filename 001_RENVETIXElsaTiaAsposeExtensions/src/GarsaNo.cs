@@ -446,7 +446,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 
                                 if (parent == "p" || parent == "div" || parent == "body")
                                 { // enclose textnode in span element
-                                    HtmlNode span = HtmlNode.CreateNode("span");
+                                    HtmlNode span = HtmlNode.CreateNode("<span></span>");
                                     HtmlNode parentNode = currentNode.ParentNode;
 
                                     span.AppendChild(currentNode);

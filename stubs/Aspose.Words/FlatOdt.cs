@@ -103,7 +103,7 @@ namespace Aspose.Words
                 if (fodt == null)
                     throw new FileCorruptedException("The document could not be read: " + file);
                 document.Xml = XDocument.Load(fodt);
-                EmbedImages(document.Xml, warn);
+                EmbedImages(document.Xml, folder, warn);
             }
             finally
             {
@@ -191,19 +191,20 @@ namespace Aspose.Words
         }
 
         /// <summary>Puts every image that the document links into it, as the flat ODT's binary data.</summary>
-        private static void EmbedImages(XDocument xml, Action<string> warn)
+        private static void EmbedImages(XDocument xml, string folder, Action<string> warn)
         {
+            var baseUri = new Uri(folder.TrimEnd('/') + "/");
             foreach (var image in xml.Descendants(Odf.Draw + "image").Where(i => i.Attribute(Odf.XLink + "href") != null).ToList())
             {
                 var href = (string)image.Attribute(Odf.XLink + "href");
-                var local = Uri.TryCreate(href, UriKind.Absolute, out var uri) && uri.IsFile ? uri.LocalPath : null;
-                if (local == null || !File.Exists(local))
+                var uri = new Uri(baseUri, href);
+                if (!uri.IsFile || !File.Exists(uri.LocalPath))
                 {
                     warn("The image could not be loaded: " + href);
                     continue;
                 }
                 image.Attributes().Where(a => a.Name.Namespace == Odf.XLink).Remove();
-                image.Add(new XElement(Odf.Office + "binary-data", Convert.ToBase64String(File.ReadAllBytes(local))));
+                image.Add(new XElement(Odf.Office + "binary-data", Convert.ToBase64String(File.ReadAllBytes(uri.LocalPath))));
             }
         }
 
@@ -224,10 +225,8 @@ namespace Aspose.Words
                 var fodt = Path.Combine(folder, Path.GetFileNameWithoutExtension(target) + ".fodt");
                 document.Xml.Save(fodt);
                 var result = Aspose.LibreOffice.Convert(fodt, Filters[(int)options.SaveFormat], folder, null);
-                foreach (var line in Aspose.LibreOffice.LastErrors.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
-                    document.Warn(line.Trim());
                 if (result == null)
-                    throw new InvalidOperationException("LibreOffice could not write " + file);
+                    throw new InvalidOperationException("LibreOffice could not write " + file + ": " + Aspose.LibreOffice.LastErrors);
                 if (options is HtmlSaveOptions html)
                     MoveImages(result, fodt, Path.GetDirectoryName(target), html);
                 File.Copy(result, target, true);
@@ -238,10 +237,59 @@ namespace Aspose.Words
             }
         }
 
+        private static readonly Regex InlineTag = new Regex(@"^</?(a|b|i|u|s|em|strong|span|font|sup|sub|strike|code|tt|big|small)\b", RegexOptions.IgnoreCase);
+
+        /// <summary>
+        /// LibreOffice lays its HTML out in lines: a line break beside a block tag is dropped, one
+        /// in text or beside an inline tag was a space. Text in pre stays as it is.
+        /// </summary>
+        private static string Unwrap(string html)
+        {
+            var parts = Regex.Split(html, @"(<pre\b.*?</pre>)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            for (int i = 0; i < parts.Length; i += 2)
+            {
+                var part = parts[i];
+                parts[i] = Regex.Replace(part, @"(\r?\n[ \t]*)+", match =>
+                {
+                    int end = match.Index + match.Length;
+                    var before = match.Index > 0 && part[match.Index - 1] == '>' ? part.Substring(part.LastIndexOf('<', match.Index - 1)) : null;
+                    var after = end < part.Length && part[end] == '<' ? part.Substring(end) : null;
+                    bool block = (before != null && !InlineTag.IsMatch(before)) || (after != null && !InlineTag.IsMatch(after));
+                    return block || match.Index == 0 || end == part.Length ? string.Empty : " ";
+                });
+            }
+            return FontsAsSpans(string.Concat(parts));
+        }
+
+        private static readonly string[] FontSizes = { "8pt", "10pt", "12pt", "14pt", "18pt", "24pt", "36pt" };
+
+        /// <summary>The HTML keeps its formatting in styled spans: each font element becomes one.</summary>
+        private static string FontsAsSpans(string html)
+        {
+            html = Regex.Replace(html, @"<font\b([^>]*)>", match =>
+            {
+                var styles = Regex.Matches(match.Groups[1].Value, @"(\w+)\s*=\s*""([^""]*)""").Cast<Match>().Select(a =>
+                {
+                    var value = a.Groups[2].Value;
+                    switch (a.Groups[1].Value.ToLowerInvariant())
+                    {
+                        case "face": return "font-family:" + value;
+                        case "color": return "color:" + value;
+                        case "size": return int.TryParse(value, out var size) && size >= 1 && size <= 7 ? "font-size:" + FontSizes[size - 1] : null;
+                        case "style": return value.Trim().TrimEnd(';');
+                        default: return null;
+                    }
+                }).Where(style => style != null);
+                return "<span style=\"" + string.Join("; ", styles) + "\">";
+            }, RegexOptions.IgnoreCase);
+            return Regex.Replace(html, @"</font\s*>", "</span>", RegexOptions.IgnoreCase);
+        }
+
+        /// <summary>The HTML is written without a doctype; its images go where the options say.</summary>
         private static void MoveImages(string result, string fodt, string htmlFolder, HtmlSaveOptions options)
         {
             var imagesFolder = string.IsNullOrEmpty(options.ImagesFolder) ? htmlFolder : Path.GetFullPath(options.ImagesFolder);
-            var text = File.ReadAllText(result);
+            var text = Unwrap(Regex.Replace(File.ReadAllText(result), @"^\s*<!DOCTYPE[^>]*>\s*", string.Empty, RegexOptions.IgnoreCase));
             foreach (var image in Directory.GetFiles(Path.GetDirectoryName(result)).Where(f => f != result && f != fodt))
             {
                 var name = Path.GetFileName(image);
