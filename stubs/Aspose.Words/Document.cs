@@ -92,7 +92,7 @@ namespace Aspose.Words
                 var file = Path.Combine(folder, "source" + (loadOptions.LoadFormat == LoadFormat.Html || loadOptions is Loading.HtmlLoadOptions ? ".html" : ".bin"));
                 using (var copy = File.Create(file))
                     stream.CopyTo(copy);
-                var baseFolder = loadOptions.BaseUri ?? (stream is FileStream fileStream ? Path.GetDirectoryName(fileStream.Name) : Directory.GetCurrentDirectory());
+                var baseFolder = !string.IsNullOrEmpty(loadOptions.BaseUri) ? loadOptions.BaseUri : stream is FileStream fileStream ? Path.GetDirectoryName(Path.GetFullPath(fileStream.Name)) : Directory.GetCurrentDirectory();
                 FlatOdt.Load(this, file, loadOptions, baseFolder);
             }
             finally

@@ -26,10 +26,14 @@ namespace Aspose.Words
         public static readonly XNamespace Config = "urn:oasis:names:tc:opendocument:xmlns:config:1.0";
         public static readonly XNamespace XLink = "http://www.w3.org/1999/xlink";
 
-        /// <summary>The page layout properties of the first master page.</summary>
+        /// <summary>The page layout properties of the master page that the text starts with.</summary>
         public static XElement PageLayoutProperties(XDocument xml)
         {
-            var master = xml.Root.Element(Office + "master-styles").Elements(Style + "master-page").First();
+            var first = xml.Root.Element(Office + "body").Element(Office + "text").Elements().FirstOrDefault(e => e.Attributes().Any(a => a.Name.LocalName == "style-name"));
+            var styleName = (string)first?.Attributes().First(a => a.Name.LocalName == "style-name");
+            var masterName = (string)xml.Root.Descendants(Style + "style").FirstOrDefault(s => (string)s.Attribute(Style + "name") == styleName)?.Attribute(Style + "master-page-name");
+            var masters = xml.Root.Element(Office + "master-styles").Elements(Style + "master-page");
+            var master = masters.FirstOrDefault(m => (string)m.Attribute(Style + "name") == masterName) ?? masters.First();
             var name = (string)master.Attribute(Style + "page-layout-name");
             var layout = xml.Root.Descendants(Style + "page-layout").First(l => (string)l.Attribute(Style + "name") == name);
             var properties = layout.Element(Style + "page-layout-properties");
