@@ -1,0 +1,92 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using NPOI.POIFS.Crypt;
+using NPOI.POIFS.FileSystem;
+using Xunit;
+
+// Every test prints through the one console, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RENVETIX.Tests
+{
+    /// <summary>A fresh folder a test, and the program run as its users run it.</summary>
+    public abstract class Fixture : IDisposable
+    {
+        protected readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "renvetix-test-" + Guid.NewGuid())).FullName;
+
+        public void Dispose() => Directory.Delete(Dir, true);
+
+        protected string PathOf(string name) => Path.Combine(Dir, name);
+
+        protected string Write(string name, string text)
+        {
+            File.WriteAllText(PathOf(name), text);
+            return PathOf(name);
+        }
+
+        /// <summary>Runs MainClass.Main and returns what it printed.</summary>
+        protected static string Run(params string[] args)
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                ElsaTia.AsposeExtensions.MainClass.Main(args);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+
+        /// <summary>The value after "key:" on the printed lines.</summary>
+        protected static string[] Printed(string output, string key) =>
+            Regex.Matches(output, "^∞.*? " + key + ":(.*)$", RegexOptions.Multiline).Cast<Match>().Select(m => m.Groups[1].Value.Trim()).ToArray();
+
+        /// <summary>Converts a file with LibreOffice, as a user would make one with an office program.</summary>
+        protected string Office(string source, string format, string inFilter = null)
+        {
+            var arguments = $"--headless --norestore \"-env:UserInstallation=file://{Dir}/profile\" " + (inFilter == null ? "" : $"\"--infilter={inFilter}\" ") + $"--convert-to {format} --outdir \"{Dir}\" \"{source}\"";
+            using (var process = Process.Start(new ProcessStartInfo("soffice", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+            }
+            var result = Path.Combine(Dir, Path.GetFileNameWithoutExtension(source) + "." + format.Split(':')[0]);
+            Assert.True(File.Exists(result), "LibreOffice made no " + result);
+            return result;
+        }
+
+        /// <summary>A red 40 x 20 PNG.</summary>
+        protected string Picture(string name)
+        {
+            using (var bitmap = new System.Drawing.Bitmap(40, 20))
+            {
+                using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+                    graphics.Clear(System.Drawing.Color.Red);
+                bitmap.Save(PathOf(name), System.Drawing.Imaging.ImageFormat.Png);
+            }
+            return PathOf(name);
+        }
+
+        /// <summary>An encrypted copy of an Office package, as an office program saves one with a password.</summary>
+        protected string Encrypt(string package, string password)
+        {
+            var info = new EncryptionInfo(EncryptionMode.Agile);
+            info.Encryptor.ConfirmPassword(password);
+            var filesystem = new POIFSFileSystem();
+            using (var data = info.Encryptor.GetDataStream(filesystem))
+            using (var source = File.OpenRead(package))
+                source.CopyTo(data);
+            var target = PathOf("protected" + Path.GetExtension(package));
+            using (var stream = File.Create(target))
+                filesystem.WriteFileSystem(stream);
+            return target;
+        }
+    }
+}
