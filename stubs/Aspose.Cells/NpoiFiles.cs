@@ -4,7 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Xml.Linq;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
@@ -20,6 +22,8 @@ namespace Aspose.Cells
         public static void Read(Workbook workbook, string file, string password)
         {
             IWorkbook source;
+            if (password == null && IsEncryptedPackage(file))
+                throw new CellsException(NeedsPassword);
             try
             {
                 using (var stream = File.OpenRead(file))
@@ -39,6 +43,19 @@ namespace Aspose.Cells
                     ReadSheet(workbook.Worksheets[workbook.Worksheets.Add(source.GetSheetName(i))], source.GetSheetAt(i));
                 if (source.NumberOfSheets > 0)
                     workbook.Worksheets.ActiveSheetIndex = source.ActiveSheetIndex;
+            }
+        }
+
+        /// <summary>An Office package saved with a password: an OLE file holding EncryptionInfo.</summary>
+        private static bool IsEncryptedPackage(string file)
+        {
+            using (var stream = File.OpenRead(file))
+            {
+                var start = new byte[8];
+                if (stream.Read(start, 0, 8) < 8 || BitConverter.ToUInt64(start, 0) != 0xE11AB1A1E011CFD0)
+                    return false;
+                stream.Position = 0;
+                return new NPOI.POIFS.FileSystem.POIFSFileSystem(stream).Root.HasEntry("EncryptionInfo");
             }
         }
 
@@ -178,11 +195,45 @@ namespace Aspose.Cells
                 var ods = Aspose.LibreOffice.Convert(xlsx, "ods", folder, null);
                 if (ods == null)
                     throw new CellsException("LibreOffice could not write " + file);
+                WriteViewSettings(workbook, ods);
                 File.Copy(ods, file, true);
             }
             finally
             {
                 Directory.Delete(folder, true);
+            }
+        }
+
+        /// <summary>
+        /// A headless LibreOffice writes no view into the .ods: the active sheet and the frozen
+        /// panes are put into its settings.xml here.
+        /// </summary>
+        private static void WriteViewSettings(Workbook workbook, string ods)
+        {
+            XNamespace config = "urn:oasis:names:tc:opendocument:xmlns:config:1.0";
+            Func<string, string, object, XElement> item = (name, type, value) => new XElement(config + "config-item", new XAttribute(config + "name", name), new XAttribute(config + "type", type), value);
+            var tables = new XElement(config + "config-item-map-named", new XAttribute(config + "name", "Tables"));
+            foreach (var sheet in workbook.Worksheets.Where(s => s.FrozenRows > 0 || s.FrozenColumns > 0))
+                tables.Add(new XElement(config + "config-item-map-entry", new XAttribute(config + "name", sheet.Name),
+                    item("HorizontalSplitMode", "short", sheet.FrozenColumns > 0 ? 2 : 0), item("VerticalSplitMode", "short", sheet.FrozenRows > 0 ? 2 : 0),
+                    item("HorizontalSplitPosition", "int", sheet.FrozenColumns), item("VerticalSplitPosition", "int", sheet.FrozenRows),
+                    item("PositionLeft", "int", 0), item("PositionRight", "int", sheet.PaneColumn), item("PositionTop", "int", 0), item("PositionBottom", "int", sheet.PaneRow),
+                    item("ActiveSplitRange", "short", 2)));
+            var active = workbook.Worksheets[Math.Max(0, Math.Min(workbook.Worksheets.ActiveSheetIndex, workbook.Worksheets.Count - 1))].Name;
+            var view = new XElement(config + "config-item-map-indexed", new XAttribute(config + "name", "Views"),
+                new XElement(config + "config-item-map-entry", item("ViewId", "string", "view1"), tables, item("ActiveTable", "string", active)));
+            using (var zip = ZipFile.Open(ods, ZipArchiveMode.Update))
+            {
+                var entry = zip.GetEntry("settings.xml");
+                XDocument settings;
+                using (var stream = entry.Open())
+                    settings = XDocument.Load(stream);
+                var viewSettings = settings.Descendants(config + "config-item-set").First(s => (string)s.Attribute(config + "name") == "ooo:view-settings");
+                viewSettings.Elements(config + "config-item-map-indexed").Remove();
+                viewSettings.Add(view);
+                entry.Delete();
+                using (var stream = zip.CreateEntry("settings.xml").Open())
+                    settings.Save(stream);
             }
         }
 
@@ -199,7 +250,7 @@ namespace Aspose.Cells
             public void WriteSheet(Worksheet sheet)
             {
                 var target = Book.CreateSheet(sheet.Name);
-                foreach (var cell in sheet.Cells.All.OrderBy(c => c.Row).ThenBy(c => c.Column))
+                foreach (var cell in sheet.Cells.All.Where(c => c.Value != null || c.IsStyleSet).OrderBy(c => c.Row).ThenBy(c => c.Column))
                 {
                     var row = target.GetRow(cell.Row) ?? target.CreateRow(cell.Row);
                     var targetCell = row.CreateCell(cell.Column);

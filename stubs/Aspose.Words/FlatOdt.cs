@@ -136,6 +136,8 @@ namespace Aspose.Words
                 var filesystem = new POIFSFileSystem(stream);
                 if (!filesystem.Root.HasEntry("EncryptionInfo"))
                     return file;
+                // NPOI finds the builder of agile encryption by name, in an assembly loaded here.
+                System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(NPOI.POIFS.Crypt.Agile.AgileDecryptor).TypeHandle);
                 var decryptor = Decryptor.GetInstance(new EncryptionInfo(filesystem));
                 if (password == null || !decryptor.VerifyPassword(password))
                     throw new IncorrectPasswordException(password == null ? "The document is encrypted and needs a password." : "The password is wrong.");

@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using NPOI.POIFS.Crypt;
-using NPOI.POIFS.FileSystem;
 using Xunit;
 
 // Every test prints through the one console, so they run one at a time.
@@ -74,19 +72,17 @@ namespace RENVETIX.Tests
             return PathOf(name);
         }
 
-        /// <summary>An encrypted copy of an Office package, as an office program saves one with a password.</summary>
-        protected string Encrypt(string package, string password)
+        /// <summary>A copy encrypted with a password (protect.js), as an office program saves one.</summary>
+        protected string Protect(string package, string password)
         {
-            var info = new EncryptionInfo(EncryptionMode.Agile);
-            info.Encryptor.ConfirmPassword(password);
-            var filesystem = new POIFSFileSystem();
-            using (var data = info.Encryptor.GetDataStream(filesystem))
-            using (var source = File.OpenRead(package))
-                source.CopyTo(data);
             var target = PathOf("protected" + Path.GetExtension(package));
-            using (var stream = File.Create(target))
-                filesystem.WriteFileSystem(stream);
+            var script = Path.Combine(Path.GetDirectoryName(SourceFile()), "protect.js");
+            using (var process = Process.Start(new ProcessStartInfo("node", $"\"{script}\" \"{package}\" \"{target}\" {password}") { UseShellExecute = false }))
+                process.WaitForExit();
+            Assert.True(File.Exists(target), "node wrote no " + target);
             return target;
         }
+
+        private static string SourceFile([System.Runtime.CompilerServices.CallerFilePath] string path = null) => path;
     }
 }
