@@ -316,6 +316,8 @@ namespace Aspose.Cells
         {
             get
             {
+                if (row < 0 || column < 0)
+                    throw new CellsException($"There is no cell at row {row}, column {column}.");
                 if (!cells.TryGetValue((row, column), out var cell))
                 {
                     cell = new Cell(Sheet, row, column);

@@ -228,6 +228,8 @@ namespace Aspose.Words
             var folder = WorkFolder(options.TempFolder);
             try
             {
+                foreach (var image in document.Xml.Descendants(Odf.Draw + "image").Where(i => i.Element(Odf.Office + "binary-data") == null))
+                    document.Warn("An image is missing from the saved file: " + (string)image.Attribute(Odf.XLink + "href"));
                 var fodt = Path.Combine(folder, Path.GetFileNameWithoutExtension(target) + ".fodt");
                 document.Xml.Save(fodt);
                 var result = Aspose.LibreOffice.Convert(fodt, Filters[(int)options.SaveFormat], folder, null);

@@ -74,17 +74,18 @@ namespace RENVETIX.Tests
         }
 
         [Fact]
-        public void ConvertHtmlToDocxTakesLinkedImagesAndDropsImportIgnore()
+        public void ConvertHtmlToDocxTakesLinkedImagesWarnsOfMissingOnesAndDropsImportIgnore()
         {
             Directory.CreateDirectory(PathOf("page/images"));
             File.Move(Picture("logo.png"), PathOf("page/images/logo.png"));
-            var page = Write("page/page.html", "<html><body><p style=\"-aw-import:ignore;color:red\">Hello <b>world</b></p><img src=\"images/logo.png\"></body></html>");
+            var page = Write("page/page.html", "<html><body><p style=\"-aw-import:ignore;color:red\">Hello <b>world</b></p><img src=\"images/logo.png\"><img src=\"gone.png\"></body></html>");
             var target = PathOf("page.docx");
 
             var output = Run(page, Dir, "converthtmlto=" + target);
             Assert.Contains("imageuri file://" + PathOf("page/images/logo.png"), output);
             Assert.Equal(new[] { target }, Printed(output, "url"));
             Assert.Equal(new[] { "0" }, Printed(output, "return"));
+            Assert.Single(Printed(output, "warning"), w => w.StartsWith("An image is missing from the saved file"));
             Assert.Contains("world", Entry(target, "word/document.xml"));
             Assert.Contains("<w:color w:val=\"FF0000\"/>", Entry(target, "word/document.xml"));
             using (var zip = ZipFile.OpenRead(target))

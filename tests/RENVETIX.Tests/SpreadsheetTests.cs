@@ -175,6 +175,22 @@ namespace RENVETIX.Tests
         }
 
         [Fact]
+        public void LegacyExcelGetsUniqueShortSheetNamesAndCutText()
+        {
+            var name = new string('R', 40);
+            var target = PathOf("long.xls");
+            var output = Run(Write("long.xml", $"<xml><workbook><sheet name=\"{name}\"><row><col>{new string('x', 40000)}</col></row></sheet><sheet name=\"{name}\"><row><col>y</col></row></sheet></workbook></xml>"), Dir, "writeexcel=" + target);
+            Assert.Contains("warning:removed characters from cell exceding the 32767 maximum of Excel format", output);
+            using (var stream = File.OpenRead(target))
+            {
+                var book = WorkbookFactory.Create(stream);
+                Assert.Equal(new string('R', 31), book.GetSheetName(0));
+                Assert.Equal(new string('R', 30) + "2", book.GetSheetName(1));
+                Assert.Equal(32767, book.GetSheetAt(0).GetRow(0).GetCell(0).StringCellValue.Length);
+            }
+        }
+
+        [Fact]
         public void WriteCsvWritesTheFirstSheetWithTheDelimiter()
         {
             var target = PathOf("report.csv");
