@@ -7,8 +7,8 @@ using NPOI.SS.UserModel;
 
 namespace Aspose.Cells
 {
-    public enum CellValueType { IsBool, IsDateTime, IsError, IsNull, IsNumeric, IsString, IsUnknown }
-    public enum TextAlignmentType { General, Left, Center, Right, Top, Bottom, Justify }
+    public enum CellValueType { IsBool, IsDateTime, IsNull, IsNumeric, IsString }
+    public enum TextAlignmentType { General, Left, Center, Right, Top, Bottom }
     public enum BorderType { LeftBorder, TopBorder, RightBorder, BottomBorder }
     public enum CellBorderType { None, Thin, Medium, Dashed, Dotted, Thick, Double }
     public enum BackgroundType { None, Solid }
@@ -56,7 +56,6 @@ namespace Aspose.Cells
         }
 
         public bool BoolValue => value is bool b && b;
-        public double DoubleValue => value is double d ? d : 0;
         public DateTime DateTimeValue => value is DateTime t ? t : value is double d ? DateUtil.GetJavaDate(d) : DateTime.MinValue;
 
         /// <summary>The value as text: numbers in general form, dates as their format shows them.</summary>

@@ -301,8 +301,7 @@ namespace Aspose.Cells
                 target.SetFont(Font(style.Font));
                 target.Alignment = style.HorizontalAlignment == TextAlignmentType.Left ? HorizontalAlignment.Left
                     : style.HorizontalAlignment == TextAlignmentType.Center ? HorizontalAlignment.Center
-                    : style.HorizontalAlignment == TextAlignmentType.Right ? HorizontalAlignment.Right
-                    : style.HorizontalAlignment == TextAlignmentType.Justify ? HorizontalAlignment.Justify : HorizontalAlignment.General;
+                    : style.HorizontalAlignment == TextAlignmentType.Right ? HorizontalAlignment.Right : HorizontalAlignment.General;
                 target.VerticalAlignment = style.VerticalAlignment == TextAlignmentType.Top ? VerticalAlignment.Top
                     : style.VerticalAlignment == TextAlignmentType.Center ? VerticalAlignment.Center : VerticalAlignment.Bottom;
                 target.WrapText = style.IsTextWrapped;

@@ -20,9 +20,9 @@ namespace Aspose.Cells
         public CellsException(string message) : base(message) { }
     }
 
-    public enum FileFormatType { Excel97To2003, Excel2007Xlsx, Csv, Ods }
-    public enum SaveFormat { Xlsx, Excel2007Xlsx = Xlsx, Excel97To2003, Csv, Ods }
-    public enum LoadFormat { Auto, Csv, Xlsx, Excel97To2003, Ods }
+    public enum FileFormatType { Excel2007Xlsx }
+    public enum SaveFormat { Xlsx, Excel2007Xlsx = Xlsx, Ods }
+    public enum LoadFormat { Auto, Csv }
 
     public class LoadOptions
     {
@@ -133,13 +133,10 @@ namespace Aspose.Cells
 
         public void Save(string file, SaveFormat format)
         {
-            switch (format)
-            {
-                case SaveFormat.Excel97To2003: NpoiFiles.Write(this, file, true, null); break;
-                case SaveFormat.Csv: DelimitedText.Write(this, file, ','); break;
-                case SaveFormat.Ods: NpoiFiles.WriteThroughXlsx(this, file); break;
-                default: NpoiFiles.Write(this, file, false, null); break;
-            }
+            if (format == SaveFormat.Ods)
+                NpoiFiles.WriteThroughXlsx(this, file);
+            else
+                NpoiFiles.Write(this, file, false, null);
         }
 
         public void Save(string file, SaveOptions options)
@@ -293,7 +290,7 @@ namespace Aspose.Cells
         }
     }
 
-    public class CellArea
+    internal class CellArea
     {
         public int StartRow, StartColumn, EndRow, EndColumn;
     }
@@ -329,7 +326,7 @@ namespace Aspose.Cells
         }
 
         public int MaxRow => rowCount - 1;
-        public int MaxColumn => cells.Count == 0 ? -1 : cells.Keys.Max(k => k.Item2);
+        internal int MaxColumn => cells.Count == 0 ? -1 : cells.Keys.Max(k => k.Item2);
 
         internal void Remove(Cell cell) => cells.Remove((cell.Row, cell.Column));
         internal void Clear() => cells.Clear();
@@ -378,7 +375,7 @@ namespace Aspose.Cells
         }
 
         public void SetColumnWidth(int column, double width) => ColumnWidths[column] = width;
-        public double GetColumnWidth(int column) => ColumnWidths.TryGetValue(column, out var width) ? width : 8.43;
+        internal double GetColumnWidth(int column) => ColumnWidths.TryGetValue(column, out var width) ? width : 8.43;
         public void SetRowHeight(int row, double height) => RowHeights[row] = height;
     }
 }

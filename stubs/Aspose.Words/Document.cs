@@ -140,8 +140,6 @@ namespace Aspose.Words
     {
         private readonly List<Node> nodes;
         internal NodeCollection(List<Node> nodes) { this.nodes = nodes; }
-        public int Count => nodes.Count;
-        public Node this[int index] => nodes[index];
         public IEnumerator<Node> GetEnumerator() => nodes.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

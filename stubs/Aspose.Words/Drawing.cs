@@ -32,7 +32,7 @@ namespace Aspose.Words.Drawing
             get
             {
                 using (var image = ToImage())
-                    return new ImageSize(image.Width, image.Height, image.HorizontalResolution, image.VerticalResolution);
+                    return new ImageSize(image.HorizontalResolution, image.VerticalResolution);
             }
         }
 
@@ -49,16 +49,12 @@ namespace Aspose.Words.Drawing
 
     public class ImageSize
     {
-        internal ImageSize(int widthPixels, int heightPixels, double horizontalResolution, double verticalResolution)
+        internal ImageSize(double horizontalResolution, double verticalResolution)
         {
-            WidthPixels = widthPixels;
-            HeightPixels = heightPixels;
             HorizontalResolution = horizontalResolution;
             VerticalResolution = verticalResolution;
         }
 
-        public int WidthPixels { get; }
-        public int HeightPixels { get; }
         public double HorizontalResolution { get; }
         public double VerticalResolution { get; }
     }

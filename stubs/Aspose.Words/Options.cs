@@ -34,7 +34,7 @@ namespace Aspose.Words.Saving
         /// <summary>LibreOffice converts in its own process, so there is nothing here to change.</summary>
         public bool MemoryOptimization { get; set; }
 
-        public static SaveOptions CreateSaveOptions(SaveFormat saveFormat)
+        internal static SaveOptions CreateSaveOptions(SaveFormat saveFormat)
         {
             switch (saveFormat)
             {
