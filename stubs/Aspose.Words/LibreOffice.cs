@@ -1,6 +1,7 @@
 // Part of the Aspose.Words and Aspose.Cells stand-ins (both compile this file): runs LibreOffice
 // headless to convert a file. One run at a time per process, each process with its own profile
-// folder, removed when the process ends; a run that hangs is killed.
+// folder, removed when the process ends (or by a later process, when it was killed); a run that
+// hangs is killed.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -16,6 +17,12 @@ namespace Aspose
         /// <summary>Lines that the last run wrote to its error output.</summary>
         public static string LastErrors { get; private set; } = string.Empty;
 
+        private static void Remove(string folder)
+        {
+            try { Directory.Delete(folder, true); }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { }
+        }
+
         /// <summary>
         /// Converts source into outDir as targetFormat ("pdf", "docx:MS Word 2007 XML", ...);
         /// returns the new file's path, or null when LibreOffice wrote none.
@@ -26,8 +33,12 @@ namespace Aspose
             {
                 if (profile == null)
                 {
-                    profile = Path.Combine(Path.GetTempPath(), "renvetix-office-" + Guid.NewGuid());
-                    AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(profile, true); } catch (IOException) { } };
+                    // A profile left by a process that was ended before it could remove it goes now.
+                    foreach (var stale in Directory.GetDirectories(Path.GetTempPath(), "renvetix-office-*"))
+                        if (int.TryParse(Path.GetFileName(stale).Substring("renvetix-office-".Length), out var pid) && !Directory.Exists("/proc/" + pid))
+                            Remove(stale);
+                    profile = Path.Combine(Path.GetTempPath(), "renvetix-office-" + Process.GetCurrentProcess().Id);
+                    AppDomain.CurrentDomain.ProcessExit += (s, e) => Remove(profile);
                 }
                 var arguments = new StringBuilder("--headless --norestore --nologo --nolockcheck --nodefault ");
                 arguments.Append("\"-env:UserInstallation=").Append(new Uri(profile).AbsoluteUri).Append("\" ");
