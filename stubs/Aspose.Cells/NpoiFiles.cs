@@ -103,11 +103,8 @@ namespace Aspose.Cells
             style.Font.IsStrikeout = font.IsStrikeout;
             style.Font.Underline = font.Underline == NpoiUnderline.None ? FontUnderlineType.None : font.Underline == NpoiUnderline.Double ? FontUnderlineType.Double : FontUnderlineType.Single;
             style.Font.Color = font is XSSFFont xssfFont ? ToColor(xssfFont.GetXSSFColor()) : ToColor(book, font.Color);
-            style.HorizontalAlignment = source.Alignment == HorizontalAlignment.Left ? TextAlignmentType.Left
-                : source.Alignment == HorizontalAlignment.Center ? TextAlignmentType.Center
-                : source.Alignment == HorizontalAlignment.Right ? TextAlignmentType.Right : TextAlignmentType.General;
-            style.VerticalAlignment = source.VerticalAlignment == VerticalAlignment.Top ? TextAlignmentType.Top
-                : source.VerticalAlignment == VerticalAlignment.Center ? TextAlignmentType.Center : TextAlignmentType.Bottom;
+            style.HorizontalAlignment = Pick(Horizontal, h => h.npoi == source.Alignment).ours;
+            style.VerticalAlignment = Pick(Vertical, v => v.npoi == source.VerticalAlignment).ours;
             style.IsTextWrapped = source.WrapText;
             style.Borders[BorderType.LeftBorder].LineStyle = ToBorder(source.BorderLeft);
             style.Borders[BorderType.TopBorder].LineStyle = ToBorder(source.BorderTop);
@@ -138,6 +135,14 @@ namespace Aspose.Cells
             var rgb = hssf.GetCustomPalette().GetColor(index)?.GetTriplet();
             return rgb == null ? Color.Empty : Color.FromArgb(rgb[0], rgb[1], rgb[2]);
         }
+
+        /// <summary>Alignments both ways; the first pair stands for any other value.</summary>
+        private static readonly (TextAlignmentType ours, HorizontalAlignment npoi)[] Horizontal =
+            { (TextAlignmentType.General, HorizontalAlignment.General), (TextAlignmentType.Left, HorizontalAlignment.Left), (TextAlignmentType.Center, HorizontalAlignment.Center), (TextAlignmentType.Right, HorizontalAlignment.Right) };
+        private static readonly (TextAlignmentType ours, VerticalAlignment npoi)[] Vertical =
+            { (TextAlignmentType.Bottom, VerticalAlignment.Bottom), (TextAlignmentType.Top, VerticalAlignment.Top), (TextAlignmentType.Center, VerticalAlignment.Center) };
+
+        private static T Pick<T>(T[] pairs, Func<T, bool> match) => pairs.Where(match).DefaultIfEmpty(pairs[0]).First();
 
         private static readonly BorderStyle[] BorderStyles = { BorderStyle.None, BorderStyle.Thin, BorderStyle.Medium, BorderStyle.Dashed, BorderStyle.Dotted, BorderStyle.Thick, BorderStyle.Double };
 
@@ -299,11 +304,8 @@ namespace Aspose.Cells
                     return found;
                 var target = Book.CreateCellStyle();
                 target.SetFont(Font(style.Font));
-                target.Alignment = style.HorizontalAlignment == TextAlignmentType.Left ? HorizontalAlignment.Left
-                    : style.HorizontalAlignment == TextAlignmentType.Center ? HorizontalAlignment.Center
-                    : style.HorizontalAlignment == TextAlignmentType.Right ? HorizontalAlignment.Right : HorizontalAlignment.General;
-                target.VerticalAlignment = style.VerticalAlignment == TextAlignmentType.Top ? VerticalAlignment.Top
-                    : style.VerticalAlignment == TextAlignmentType.Center ? VerticalAlignment.Center : VerticalAlignment.Bottom;
+                target.Alignment = Pick(Horizontal, h => h.ours == style.HorizontalAlignment).npoi;
+                target.VerticalAlignment = Pick(Vertical, v => v.ours == style.VerticalAlignment).npoi;
                 target.WrapText = style.IsTextWrapped;
                 target.BorderLeft = BorderStyles[(int)style.Borders[BorderType.LeftBorder].LineStyle];
                 target.BorderTop = BorderStyles[(int)style.Borders[BorderType.TopBorder].LineStyle];
