@@ -124,7 +124,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                 converted = new Bitmap(aspyimage);
 
                 // The canvas is scaled by the image resolution against 96 dpi: 300 px at 192 dpi
-                // gives 600 px.
+                // gives 600 px. The whole picture is drawn over the canvas.
                 Bitmap finalImage = new Bitmap(
                     (int)(converted.Width * sourceImage.ImageSize.HorizontalResolution / 96),
                     (int)(converted.Height * sourceImage.ImageSize.VerticalResolution / 96),
@@ -138,7 +138,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                     // The target has no alpha channel, so clearing to white makes uncovered and
                     // transparent areas white instead of black.
                     gfx.Clear(System.Drawing.Color.White);
-                    Rectangle finalImageFrame = new Rectangle(0, 0, converted.Width, converted.Height);
+                    Rectangle finalImageFrame = new Rectangle(0, 0, finalImage.Width, finalImage.Height);
                     var imageattr = new System.Drawing.Imaging.ImageAttributes();
                     imageattr.SetWrapMode(WrapMode.TileFlipXY);
                     gfx.DrawImage(converted, finalImageFrame);

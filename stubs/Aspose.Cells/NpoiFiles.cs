@@ -4,9 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;
+using ICSharpCode.SharpZipLib.Zip;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
@@ -29,7 +29,7 @@ namespace Aspose.Cells
                 using (var stream = File.OpenRead(file))
                     source = WorkbookFactory.Create(stream, password, true);
             }
-            catch (Exception e) when (e is NPOI.EncryptedDocumentException || e is NPOI.Util.RecordFormatException && e.Message.Contains("password"))
+            catch (Exception e) when (e is NPOI.EncryptedDocumentException || (e is NPOI.Util.RecordFormatException || e is IOException) && e.Message.Contains("password"))
             {
                 throw new CellsException(password == null ? NeedsPassword : "The password is wrong: " + e.Message);
             }
@@ -183,6 +183,7 @@ namespace Aspose.Cells
                 if (xlsx == null)
                     throw new CellsException("LibreOffice could not read the file as a spreadsheet: " + file);
                 Read(workbook, xlsx, password);
+                ReadViewSettings(workbook, file);
             }
             finally
             {
@@ -200,8 +201,8 @@ namespace Aspose.Cells
                 var ods = Aspose.LibreOffice.Convert(xlsx, "ods", folder, null);
                 if (ods == null)
                     throw new CellsException("LibreOffice could not write " + file);
-                WriteViewSettings(workbook, ods);
-                File.Copy(ods, file, true);
+                WriteViewSettings(workbook, ods, ods + ".zip");
+                File.Copy(ods + ".zip", file, true);
             }
             finally
             {
@@ -209,13 +210,40 @@ namespace Aspose.Cells
             }
         }
 
+        private static readonly XNamespace config = "urn:oasis:names:tc:opendocument:xmlns:config:1.0";
+
+        /// <summary>
+        /// A headless LibreOffice keeps no view when it converts an .ods: the frozen panes that
+        /// WriteViewSettings puts into its settings.xml are read back here.
+        /// </summary>
+        private static void ReadViewSettings(Workbook workbook, string ods)
+        {
+            XDocument settings;
+            using (var zip = new ZipFile(ods))
+            {
+                var entry = zip.GetEntry("settings.xml");
+                if (entry == null)
+                    return;
+                using (var stream = zip.GetInputStream(entry))
+                    settings = XDocument.Load(stream);
+            }
+            var tables = settings.Descendants(config + "config-item-map-named").Where(m => (string)m.Attribute(config + "name") == "Tables");
+            foreach (var table in tables.Elements(config + "config-item-map-entry"))
+            {
+                var sheet = workbook.Worksheets.FirstOrDefault(s => s.Name == (string)table.Attribute(config + "name"));
+                Func<string, int> item = name => (int?)table.Elements(config + "config-item").FirstOrDefault(i => (string)i.Attribute(config + "name") == name) ?? 0;
+                bool rows = item("VerticalSplitMode") == 2, columns = item("HorizontalSplitMode") == 2;
+                if (sheet != null && (rows || columns))
+                    sheet.FreezePanes(rows ? item("PositionBottom") : 0, columns ? item("PositionRight") : 0, rows ? item("VerticalSplitPosition") : 0, columns ? item("HorizontalSplitPosition") : 0);
+            }
+        }
+
         /// <summary>
         /// A headless LibreOffice writes no view into the .ods: the active sheet and the frozen
-        /// panes are put into its settings.xml here.
+        /// panes go into its settings.xml here, in a new archive that keeps every other entry as it was.
         /// </summary>
-        private static void WriteViewSettings(Workbook workbook, string ods)
+        private static void WriteViewSettings(Workbook workbook, string ods, string target)
         {
-            XNamespace config = "urn:oasis:names:tc:opendocument:xmlns:config:1.0";
             Func<string, string, object, XElement> item = (name, type, value) => new XElement(config + "config-item", new XAttribute(config + "name", name), new XAttribute(config + "type", type), value);
             var tables = new XElement(config + "config-item-map-named", new XAttribute(config + "name", "Tables"));
             foreach (var sheet in workbook.Worksheets.Where(s => s.FrozenRows > 0 || s.FrozenColumns > 0))
@@ -227,18 +255,24 @@ namespace Aspose.Cells
             var active = workbook.Worksheets[Math.Max(0, Math.Min(workbook.Worksheets.ActiveSheetIndex, workbook.Worksheets.Count - 1))].Name;
             var view = new XElement(config + "config-item-map-indexed", new XAttribute(config + "name", "Views"),
                 new XElement(config + "config-item-map-entry", item("ViewId", "string", "view1"), tables, item("ActiveTable", "string", active)));
-            using (var zip = ZipFile.Open(ods, ZipArchiveMode.Update))
+            using (var zip = new ZipFile(ods))
+            using (var copy = new ZipOutputStream(File.Create(target)) { UseZip64 = UseZip64.Off })
             {
-                var entry = zip.GetEntry("settings.xml");
                 XDocument settings;
-                using (var stream = entry.Open())
+                using (var stream = zip.GetInputStream(zip.GetEntry("settings.xml")))
                     settings = XDocument.Load(stream);
                 var viewSettings = settings.Descendants(config + "config-item-set").First(s => (string)s.Attribute(config + "name") == "ooo:view-settings");
                 viewSettings.Elements(config + "config-item-map-indexed").Remove();
                 viewSettings.Add(view);
-                entry.Delete();
-                using (var stream = zip.CreateEntry("settings.xml").Open())
-                    settings.Save(stream);
+                foreach (ZipEntry entry in zip)
+                {
+                    copy.PutNextEntry(new ZipEntry(entry.Name) { CompressionMethod = entry.CompressionMethod, DateTime = entry.DateTime });
+                    if (entry.Name == "settings.xml")
+                        settings.Save(copy);
+                    else
+                        using (var data = zip.GetInputStream(entry))
+                            data.CopyTo(copy);
+                }
             }
         }
 

@@ -59,6 +59,19 @@ namespace RENVETIX.Tests
         }
 
         [Fact]
+        public void APictureNotAt96DpiIsScaledWholeToItsCanvas()
+        {
+            Picture("pic.png", 72);
+            var docx = Office(Write("doc.html", "<html><body><p><img src=\"pic.png\" width=\"40\" height=\"20\"></p></body></html>"), "docx", "HTML (StarWriter)");
+            using (var image = new System.Drawing.Bitmap(Printed(Run(docx, Dir), "image").Single()))
+            {
+                Assert.Equal(new System.Drawing.Size(30, 15), image.Size);
+                Assert.True(image.GetPixel(12, 7).R > 200 && image.GetPixel(12, 7).B < 50, "the left of the picture is red");
+                Assert.True(image.GetPixel(17, 7).B > 200 && image.GetPixel(17, 7).R < 50, "its right half begins at 15 of 30");
+            }
+        }
+
+        [Fact]
         public void PlainTextAndAnEmptyFileTakeTheirOwnPaths()
         {
             var text = Write("notes.TXT", "Line <one> & more\r\n\r\nLine three\n");

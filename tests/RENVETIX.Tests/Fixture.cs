@@ -60,15 +60,29 @@ namespace RENVETIX.Tests
             return result;
         }
 
-        /// <summary>A red 40 x 20 PNG.</summary>
-        protected string Picture(string name)
+        /// <summary>
+        /// A 40 x 20 PNG, red on its left half and blue on its right. libgdiplus saves no resolution,
+        /// so the pHYs chunk (pixels a metre) goes in after the header here.
+        /// </summary>
+        protected string Picture(string name, float dpi = 96)
         {
+            var png = new MemoryStream();
             using (var bitmap = new System.Drawing.Bitmap(40, 20))
             {
                 using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+                {
                     graphics.Clear(System.Drawing.Color.Red);
-                bitmap.Save(PathOf(name), System.Drawing.Imaging.ImageFormat.Png);
+                    graphics.FillRectangle(System.Drawing.Brushes.Blue, 20, 0, 20, 20);
+                }
+                bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
             }
+            Func<uint, byte[]> bigEndian = value => new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
+            var metre = (uint)Math.Round(dpi / 0.0254);
+            var chunk = System.Text.Encoding.ASCII.GetBytes("pHYs").Concat(bigEndian(metre)).Concat(bigEndian(metre)).Concat(new byte[] { 1 }).ToArray();
+            var crc = new ICSharpCode.SharpZipLib.Checksum.Crc32();
+            crc.Update(chunk);
+            var bytes = png.ToArray();
+            File.WriteAllBytes(PathOf(name), bytes.Take(33).Concat(bigEndian(9)).Concat(chunk).Concat(bigEndian((uint)crc.Value)).Concat(bytes.Skip(33)).ToArray());
             return PathOf(name);
         }
 

@@ -66,7 +66,7 @@ namespace RENVETIX.Tests
         }
 
         [Fact]
-        public void AProtectedSurveyIsReportedAndNothingIsWritten()
+        public void AProtectedSurveyOpensOnlyWithItsPassword()
         {
             var book = Protect(Workbook("survey.xlsx", (workbook, sheet) => { Row(sheet, 0, "!Name", "Question"); Row(sheet, 1, "Anna", "Answer"); }), "secret");
             Directory.CreateDirectory(PathOf("out"));
@@ -74,6 +74,10 @@ namespace RENVETIX.Tests
             Assert.Equal(new[] { "8" }, Printed(output, "exception"));
             Assert.Empty(Printed(output, "url"));
             Assert.Empty(Directory.GetFiles(PathOf("out"), "*", SearchOption.AllDirectories));
+
+            output = Run(book, PathOf("out"), "survey", "password=secret");
+            Assert.Equal(new[] { "0" }, Printed(output, "return"));
+            Assert.Contains("<primDoc name =\"Anna\"", File.ReadAllText(Path.ChangeExtension(Printed(output, "url").Single(), ".xml")));
         }
 
         [Fact]
@@ -113,6 +117,14 @@ namespace RENVETIX.Tests
             });
             Assert.Equal("<xml><workbook><sheet><row freeze='true'><col>a</col><col>b</col><col>c</col></row><row><col>1</col><col/><col>3 &amp; &lt;4&gt;</col><col>True</col></row></sheet></workbook></xml>",
                 Xml(Run(book, Dir, "importexcel")));
+        }
+
+        [Fact]
+        public void AnOdsKeepsItsFrozenRowsWhenReadBack()
+        {
+            var ods = PathOf("frozen.ods");
+            Run(Write("frozen.xml", "<xml><workbook><sheet name=\"S\"><row freeze=\"true\"><col>Name</col></row><row><col>Anna</col></row></sheet></workbook></xml>"), Dir, "writeopenoffice=" + ods);
+            Assert.Equal("<xml><workbook><sheet><row freeze='true'><col>Name</col></row><row><col>Anna</col></row></sheet></workbook></xml>", Xml(Run(ods, Dir, "importexcel")));
         }
 
         private const string Report = "<xml><workbook activeSheet=\"1\"><sheet name=\"First\">"

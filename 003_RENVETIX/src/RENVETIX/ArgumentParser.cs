@@ -264,7 +264,7 @@ namespace RENVETIX
             var separator = $"{Separator}";
             var convertChain = new Dictionary<RENVETIXExportFormats, Action>
             {
-                { RENVETIXExportFormats.SURVEY, () => converter.ImportSurvey(SourceFile, separator, EncodingString) },
+                { RENVETIXExportFormats.SURVEY, () => converter.ImportSurvey(SourceFile, separator, EncodingString, Password) },
                 { RENVETIXExportFormats.CODEBOOK, () => converter.ImportCodebook(SourceFile, separator) },
                 { RENVETIXExportFormats.EXCELIMPORT, () => converter.ImportExcel(SourceFile, separator) },
                 { RENVETIXExportFormats.REPORTEXCEL, () => converter.ExportExcel(SourceFile, OutFileName, (int) SpreadSheetFormat, separator) },
