@@ -84,7 +84,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             {
                 if ( htmlConverter.Convert(infile, tempHtmlFile, "", ""))
                 {
-					htmlConverter.ProcessResult(tempHtmlFile, "", TimestampFormat.Unknown);
+					htmlConverter.ProcessResult(tempHtmlFile, Path.GetDirectoryName(tempHtmlFile), TimestampFormat.Unknown);
                 }
             }
 
@@ -98,7 +98,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 			{
 				if (htmlConverter.Convert(infile, tempHtmlFile, "", ""))
 				{
-					htmlConverter.ProcessResult(tempHtmlFile, "", format);
+					htmlConverter.ProcessResult(tempHtmlFile, Path.GetDirectoryName(tempHtmlFile), format);
 				}
 			}
             
@@ -122,13 +122,13 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
         {
             if (htmlConverter.Convert(infile, outfile, "", ""))
             {
-                htmlConverter.ProcessResult(outfile, "", TimestampFormat.Unknown);
+                htmlConverter.ProcessResult(outfile, Path.GetDirectoryName(outfile), TimestampFormat.Unknown);
             }
 
             SSDF4TranscriptionToXML transcriptAnalyzer = Analyze2(outfile, ref format);
             if (htmlConverter.Convert(infile, outfile, "", ""))
             {
-                htmlConverter.ProcessResult(outfile, "", format);
+                htmlConverter.ProcessResult(outfile, Path.GetDirectoryName(outfile), format);
             }
 
 

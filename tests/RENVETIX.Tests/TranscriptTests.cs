@@ -15,9 +15,10 @@ namespace RENVETIX.Tests
         [Theory]
         [InlineData("txt", F4Text, "<timeCode time='0' textposition='0'/><timeCode time='1200' textposition='0'/><timeCode time='5100' textposition='25'/>")]
         [InlineData("txt", "[00:00:01] Hello there\n[00:00:05] more\n", "<timeCode time='0' textposition='0'/><timeCode time='1000' textposition='0'/><timeCode time='5000' textposition='13'/>")]
-        [InlineData("docx", "<html><body><p>#00:00:01-2# Hello there</p><p>Second #00:00:05-1# more</p></body></html>", "<timeCode time='1200' textposition='0'/><timeCode time='5100' textposition='20'/>")]
+        [InlineData("docx", "<html><body><p>#00:00:01-2# Hello there<img src=\"pic.png\"></p><p>Second #00:00:05-1# more</p></body></html>", "<timeCode time='1200' textposition='0'/><timeCode time='5100' textposition='20'/>")]
         public void ATranscriptGivesHtmlAndTimeCodes(string format, string content, string timeCodes)
         {
+            Picture("pic.png");
             var source = format == "txt" ? Write("talk.txt", content) : Office(Write("talk.html", content), "docx", "HTML (StarWriter)");
             var output = Run(source, Dir, "adocf4");
 
@@ -28,6 +29,8 @@ namespace RENVETIX.Tests
             var html = File.ReadAllText(Path.ChangeExtension(xml, ".html"));
             Assert.Contains("Hello there", html);
             Assert.DoesNotMatch(@"#00:|\[00:", html);
+            // A picture in the transcript is found beside the HTML and named by its MD5.
+            Assert.Equal(Printed(output, "image").Select(image => "<img src=\"" + Path.GetFileName(image)), Regex.Matches(html, "<img src=\"[^\"]*").Cast<Match>().Select(m => m.Value));
         }
 
         [Fact]
