@@ -158,7 +158,7 @@ namespace Aspose.Cells
             var target = new Writer(xls ? (IWorkbook)new HSSFWorkbook() : new XSSFWorkbook());
             foreach (var sheet in workbook.Worksheets)
                 target.WriteSheet(sheet);
-            int active = Math.Max(0, Math.Min(workbook.Worksheets.ActiveSheetIndex, workbook.Worksheets.Count - 1));
+            int active = workbook.Worksheets.ActiveIndex;
             target.Book.SetActiveSheet(active);
             target.Book.SetSelectedTab(active);
             var working = Path.Combine(folder ?? Path.GetDirectoryName(Path.GetFullPath(file)), Guid.NewGuid() + (xls ? ".xls" : ".xlsx"));
@@ -201,8 +201,9 @@ namespace Aspose.Cells
                 var ods = Aspose.LibreOffice.Convert(xlsx, "ods", folder, null);
                 if (ods == null)
                     throw new CellsException("LibreOffice could not write " + file);
-                WriteViewSettings(workbook, ods, ods + ".zip");
-                File.Copy(ods + ".zip", file, true);
+                var viewed = ods + ".zip";
+                WriteViewSettings(workbook, ods, viewed);
+                File.Copy(viewed, file, true);
             }
             finally
             {
@@ -252,7 +253,7 @@ namespace Aspose.Cells
                     item("HorizontalSplitPosition", "int", sheet.FrozenColumns), item("VerticalSplitPosition", "int", sheet.FrozenRows),
                     item("PositionLeft", "int", 0), item("PositionRight", "int", sheet.PaneColumn), item("PositionTop", "int", 0), item("PositionBottom", "int", sheet.PaneRow),
                     item("ActiveSplitRange", "short", 2)));
-            var active = workbook.Worksheets[Math.Max(0, Math.Min(workbook.Worksheets.ActiveSheetIndex, workbook.Worksheets.Count - 1))].Name;
+            var active = workbook.Worksheets[workbook.Worksheets.ActiveIndex].Name;
             var view = new XElement(config + "config-item-map-indexed", new XAttribute(config + "name", "Views"),
                 new XElement(config + "config-item-map-entry", item("ViewId", "string", "view1"), tables, item("ActiveTable", "string", active)));
             using (var zip = new ZipFile(ods))

@@ -202,6 +202,8 @@ namespace Aspose.Cells
 
         public int Count => sheets.Count;
         public int ActiveSheetIndex { get; set; }
+        /// <summary>ActiveSheetIndex, kept within the sheets there are.</summary>
+        internal int ActiveIndex => Math.Max(0, Math.Min(ActiveSheetIndex, Count - 1));
         public Worksheet this[int index] => sheets[index];
 
         public int Add() => Add("Sheet" + (sheets.Count + 1));
