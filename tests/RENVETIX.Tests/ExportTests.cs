@@ -95,13 +95,9 @@ namespace RENVETIX.Tests
         [Fact]
         public void PrintFontDirsListsTheFontFolders()
         {
-            var output = new StringWriter();
-            var console = System.Console.Out;
-            System.Console.SetOut(output);
-            try { Helper.PrintFontDirs(); }
-            finally { System.Console.SetOut(console); }
-            Assert.StartsWith("I am looking for fonts at: ", output.ToString());
-            Assert.Contains("/usr/share/fonts", output.ToString());
+            var output = ConsoleOutput(Helper.PrintFontDirs);
+            Assert.StartsWith("I am looking for fonts at: ", output);
+            Assert.Contains("/usr/share/fonts", output);
         }
     }
 

@@ -26,18 +26,21 @@ namespace RENVETIX.Tests
         }
 
         /// <summary>Runs MainClass.Main and returns what it printed.</summary>
-        protected static string Run(params string[] args)
+        protected static string Run(params string[] args) => ConsoleOutput(() => ElsaTia.AsposeExtensions.MainClass.Main(args));
+
+        /// <summary>Runs the action and returns what it printed to the console.</summary>
+        protected static string ConsoleOutput(Action action)
         {
             var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
+            var console = System.Console.Out;
+            System.Console.SetOut(output);
             try
             {
-                ElsaTia.AsposeExtensions.MainClass.Main(args);
+                action();
             }
             finally
             {
-                Console.SetOut(console);
+                System.Console.SetOut(console);
             }
             return output.ToString();
         }
