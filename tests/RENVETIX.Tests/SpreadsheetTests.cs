@@ -158,11 +158,13 @@ namespace RENVETIX.Tests
             Assert.Equal("Head", head.StringCellValue);
             Assert.True(RunFont(book, head).IsBold);
             Assert.Equal(FillPattern.SolidForeground, head.CellStyle.FillPattern);
-            Assert.InRange(sheet.GetColumnWidth(0), 19 * 256, 23 * 256);
             Assert.Contains(sheet.MergedRegions, r => r.FormatAsString() == "B1:C1");
             Assert.Contains(sheet.MergedRegions, r => r.FormatAsString() == "A3:A4");
             if (format == "ods")
             {
+                // LibreOffice reads the widths back in characters of the machine's default font, so column A's
+                // 20 characters are held against column B of the same file, fitted to its texts of 6 characters.
+                Assert.InRange(sheet.GetColumnWidth(0) / (double)sheet.GetColumnWidth(1), 2.0, 3.2);
                 // LibreOffice converts without a view, so the frozen row is read from the file itself.
                 using (var zip = System.IO.Compression.ZipFile.OpenRead(target))
                 using (var settings = new StreamReader(zip.GetEntry("settings.xml").Open()))
@@ -171,7 +173,10 @@ namespace RENVETIX.Tests
                         + "<config:config-item config:name=\"VerticalSplitPosition\" config:type=\"int\">1</config:config-item>", settings.ReadToEnd());
             }
             else
+            {
+                Assert.InRange(sheet.GetColumnWidth(0), 19 * 256, 23 * 256);
                 Assert.Equal(1, sheet.PaneInformation.HorizontalSplitPosition);
+            }
 
             var values = sheet.GetRow(1);
             Assert.Equal(42, values.GetCell(0).NumericCellValue);
