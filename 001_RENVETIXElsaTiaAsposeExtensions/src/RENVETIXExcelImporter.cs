@@ -45,6 +45,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             loadOptions.LightCellsDataHandler = this;
             // Starts at -1 so the first StartSheet raises it to index 0.
             sheetIndex = -1;
+            sheetrowCount = -1;
             xmlBuilder = new StringBuilder();
             xmlBuilder.Append("<xml><workbook><sheet>");
             try
@@ -65,7 +66,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 
             // StartRow closes the previous row before opening a new one, so the last open row is
             // closed here.
-            if (rowCounter.RowCount > 0)
+            if (sheetrowCount >= 0)
             {
                 // a last row finish tag is needed
                 xmlBuilder.Append("</row>");
@@ -83,7 +84,9 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 
         public override bool StartSheet(Worksheet sheet)
         {
-
+            // Each further sheet closes the one before, and its last row if it had one.
+            if (sheetIndex >= 0)
+                xmlBuilder.Append(sheetrowCount >= 0 ? "</row></sheet><sheet>" : "</sheet><sheet>");
             sheetrowCount = -1;
             sheetIndex += 1;
             // Assumes the counter recorded one Frozen entry per sheet, in load order.
@@ -96,15 +99,14 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
         {
             sheetrowCount++;
             lastCell = -1;
-            // Every row except the very first in the workbook closes the row before it.
-            if ((rowIndex > 0) || (sheetIndex > 0))
+            // Every row except the first of its sheet closes the row before it.
+            if (sheetrowCount > 0)
             {
                 xmlBuilder.Append("</row>");
             }
             
-            // sheetrowCount counts the rows seen in this sheet from 0, so with frozenRowEnd 2 the
-            // first two rows get freeze='true'.
-            if (sheetrowCount < lastFrozenRowInSheet)
+            // With frozenRowEnd 2 the rows with index 0 and 1 get freeze='true'.
+            if (rowIndex < lastFrozenRowInSheet)
             {
                 xmlBuilder.Append("<row freeze='true'>");
             } else

@@ -108,15 +108,19 @@ namespace RENVETIX.Tests
         [Fact]
         public void ImportExcelPadsGapsAndMarksFrozenRows()
         {
+            // The first sheet starts with an empty row; the second freezes its first row.
             var book = Workbook("sheet.xlsx", (workbook, sheet) =>
             {
-                Row(sheet, 0, "a", "b", "c");
-                Row(sheet, 1, "1", null, "3 & <4>");
-                sheet.GetRow(1).CreateCell(3).SetCellValue(true);
-                sheet.CreateFreezePane(0, 1);
+                Row(sheet, 1, "a", "b", "c");
+                Row(sheet, 2, "1", null, "3 & <4>");
+                sheet.GetRow(2).CreateCell(3).SetCellValue(true);
+                var second = workbook.CreateSheet("Sheet2");
+                Row(second, 0, "head");
+                Row(second, 1, "body");
+                second.CreateFreezePane(0, 1);
             });
-            Assert.Equal("<xml><workbook><sheet><row freeze='true'><col>a</col><col>b</col><col>c</col></row><row><col>1</col><col/><col>3 &amp; &lt;4&gt;</col><col>True</col></row></sheet></workbook></xml>",
-                Xml(Run(book, Dir, "importexcel")));
+            Assert.Equal("<xml><workbook><sheet><row><col>a</col><col>b</col><col>c</col></row><row><col>1</col><col/><col>3 &amp; &lt;4&gt;</col><col>True</col></row></sheet>"
+                + "<sheet><row freeze='true'><col>head</col></row><row><col>body</col></row></sheet></workbook></xml>", Xml(Run(book, Dir, "importexcel")));
         }
 
         [Fact]
