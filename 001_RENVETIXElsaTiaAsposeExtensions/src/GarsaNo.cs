@@ -89,9 +89,8 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                 var pmd5 = BitConverter.ToString(PartialMD5.ComputeHash(outfile)).Replace("-", string.Empty);
                 string filename = System.IO.Path.GetFileNameWithoutExtension(outfile);
 
-                // This replaces every occurrence of the file name inside the full path, including
-                // any in directory names.
-                newFilename = outfile.Replace(filename, pmd5);
+                // Only the file name is replaced; the folders stay as they are.
+                newFilename = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(outfile), pmd5 + System.IO.Path.GetExtension(outfile));
 
                 System.IO.File.Move(outfile, newFilename);
 
@@ -122,6 +121,12 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             Spanner = 0;
 
             var head = doc.DocumentNode.SelectSingleNode("//head");
+            if (head == null)
+            {
+                if (CallbackReceiver != null)
+                    CallbackReceiver.Exception(Exceptions.UNKNOWNFORMAT);
+                return null;
+            }
 
             // A match needs exactly "Content-Type" and "text/html; charset=utf-8", compared
             // case-sensitively. Any other spelling appends a second set of charset metas.
@@ -382,11 +387,13 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                     // Recursion happens before this node's own handling. If a
                                     // child branch changed anything, the foreach is abandoned and
                                     // the sibling list is rebuilt, because the tree may have
-                                    // shifted under the snapshot.
-                                    nodesWereChanged = CheckBranch(currentNode.ChildNodes);
-
-                                    if (nodesWereChanged)
+                                    // shifted under the snapshot. A change made earlier in this
+                                    // pass is kept.
+                                    if (CheckBranch(currentNode.ChildNodes))
+                                    {
+                                        nodesWereChanged = true;
                                         break;
+                                    }
                                 }
                             }
                         }
@@ -403,12 +410,12 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                     currentNode.Attributes.Add("style", styleString);
                                 }
                             }
-                            if (currentNode.Attributes["href"] != null)
+                            if (currentNode.Attributes["href"] != null && currentNode.Attributes["href"].Value.Length > 0)
                             {
                                 // The href is assumed to start with "#". The first character is
                                 // dropped and the rest is looked up among the renumbered anchors.
-                                // Unknown targets, including external links, stay unchanged. An
-                                // empty href makes Substring(1) throw.
+                                // Unknown targets, including external links, stay unchanged, and
+                                // so does an empty href.
                                 var link = currentNode.Attributes["href"].Value.Substring(1);
                                 if (AnchorTargets.ContainsKey(link))
                                 {
@@ -594,23 +601,24 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                         break;
                                     }
 
-                                    // A span nested in another span is re-appended as a clone to
-                                    // the nearest block-level ancestor found by FindParent, and
-                                    // the original is removed. The clone goes to the end of that
-                                    // ancestor, not to its old position.
+                                    // A span nested in another span is re-inserted as a clone
+                                    // right after that span, and the original is removed. What
+                                    // followed it moves into a shallow copy of the outer span
+                                    // after the clone, so the text keeps its order.
                                     if (string.Equals(span.ParentNode.Name, "span", StringComparison.OrdinalIgnoreCase))
                                     {
                                         // don't nest span nodes
                                         // insert node into parents parent node and remove span
 
-                                        var spanParent = FindParent(span);
-                                        if (spanParent == null)
-                                        {
-                                            break;
-                                        }
+                                        var spanParent = span.ParentNode;
+                                        var restSpan = spanParent.CloneNode(false);
+                                        restSpan.Attributes.Remove("id");
+                                        while (span.NextSibling != null)
+                                            restSpan.AppendChild(spanParent.RemoveChild(span.NextSibling));
 
                                         var cpSpan = span.Clone();
-                                        spanParent.AppendChild(cpSpan);
+                                        spanParent.ParentNode.InsertAfter(restSpan, spanParent);
+                                        spanParent.ParentNode.InsertAfter(cpSpan, spanParent);
                                         RemoveNode(span);
                                         nodesWereChanged = true;
                                         break;
@@ -790,8 +798,8 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                         currentNode.AppendChild(tbodyNode);
                                     }
                                     else if (!string.Equals(currentNode.LastChild.Name, "tbody", StringComparison.OrdinalIgnoreCase))
-                                    {//otherwise get rid of tbody as the last element (happens when there is a tfoot element)
-                                        currentNode.RemoveChild(currentNode.LastChild);
+                                    {//otherwise make tbody the last element (happens when there is a tfoot element, which is still shown last)
+                                        currentNode.AppendChild(currentNode.RemoveChild(currentNode.ChildNodes.Last(n => string.Equals(n.Name, "tbody", StringComparison.OrdinalIgnoreCase))));
                                     }
 
                                     if (colgroup != null)
@@ -799,14 +807,16 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                     break;
 
                                 case "hr":
-                                    // A rule nested inside other elements is moved out beside its
-                                    // nearest body-level ancestor, or appended to body when that
+                                    // A rule nested inside other elements is moved out before its
+                                    // ancestor that stands in body, or appended to body when that
                                     // is the found parent.
                                     if (string.Equals(currentNode.ParentNode.Name, "body", StringComparison.OrdinalIgnoreCase))
                                         break;
 
                                     //move horizontal rules out of nested elements
-                                    var hrParent = FindParent(currentNode);
+                                    var hrParent = currentNode.ParentNode;
+                                    while (hrParent.ParentNode != null && !string.Equals(hrParent.ParentNode.Name, "body", StringComparison.OrdinalIgnoreCase))
+                                        hrParent = hrParent.ParentNode;
                                     var hrClone = currentNode.Clone();
                                     if (hrParent != null && string.Equals(hrParent.Name, "body", StringComparison.OrdinalIgnoreCase))
                                     {
@@ -979,8 +989,8 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                     }//nodes with empty string ""
 
                     // Adjacent spans that each hold a single text node are merged when both have
-                    // no style or the same style string. The text is rebuilt from InnerText, so
-                    // entities in it are decoded.
+                    // no style or the same style string. The InnerText of a text node is its
+                    // markup as written, so entities in it stay encoded.
                     if (currentnode.HasChildNodes && currentnode.ChildNodes.Count == 1 && currentnode.FirstChild.NodeType == HtmlNodeType.Text)
                     {//merge adjascent nodes
                         if (string.Equals(currentnode.Name, "span", StringComparison.OrdinalIgnoreCase))
@@ -1401,6 +1411,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                     catch (IOException e)
                     {
                         Logger.LogError("exception during image copy occured: " + e);
+                        newfilename = image;
                     }
                 }
             }

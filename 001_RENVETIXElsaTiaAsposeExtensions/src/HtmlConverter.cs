@@ -142,6 +142,8 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                     var imageattr = new System.Drawing.Imaging.ImageAttributes();
                     imageattr.SetWrapMode(WrapMode.TileFlipXY);
                     gfx.DrawImage(converted, finalImageFrame);
+                    converted.Dispose();
+                    aspyimage.Dispose();
                     return finalImage;
                 }
             }

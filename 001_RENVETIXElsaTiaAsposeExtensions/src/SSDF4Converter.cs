@@ -165,7 +165,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 			resultString = regexLineBreak.Replace(resultString, "\r");
 
 			// Create regular expression for Remove HEAD
-			Regex regexHead = new Regex(@"<head(.*?)/head>", RegexOptions.IgnoreCase);
+			Regex regexHead = new Regex(@"<head(.*?)/head>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 			// The head must go before the generic tag strip, or its title and style text would
 			// stay in the transcript.
 			resultString = regexHead.Replace(resultString, "");

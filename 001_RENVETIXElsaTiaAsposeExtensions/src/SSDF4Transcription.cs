@@ -142,8 +142,8 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 			        	realLength += textElement.Length;
 			        }
 					
-					// and correct the position appropriatly
-					position -= realLength - origs.LengthInTextElements;
+					// and add the code units that a character beyond one UTF-16 unit takes more
+					position += realLength - origs.LengthInTextElements;
 					
                 }
 				// is timecode

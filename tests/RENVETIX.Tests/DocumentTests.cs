@@ -126,5 +126,25 @@ namespace RENVETIX.Tests
             File.WriteAllBytes(binary, new byte[] { 1, 0, 2, 0, 3, 0, 4 });
             Assert.Equal(new[] { "1" }, Printed(Run(binary, Dir), "exception"));
         }
+
+        [Fact]
+        public void TheNormaliserKeepsFootersRulesAndTextInPlace()
+        {
+            var normaliser = new ElsaTia.AsposeExtensions.HtmlConverter();
+            var html = normaliser.ProcessInMemory("<html><head><title>T</title></head><body>"
+                + "<table><tbody><tr><td>row</td></tr></tbody><tfoot><tr><td>foot</td></tr></tfoot></table>"
+                + "<div><p>one</p><div><hr></div><p>two</p></div>"
+                + "<p><span style=\"color:red\">a <span style=\"font-weight:bold\">b</span> c</span> d</p><p><a href=\"\">link</a></p></body></html>", Dir);
+            Assert.Contains(">foot<", html);
+            Assert.Matches(">one<.*<hr[^>]*>.*>two<", html);
+            Assert.Matches("a </span><span style=\"font-weight:bold\" id=\"\\d+\">b</span><span style=\"color:red\" id=\"\\d+\"> c</span> d", html);
+            Assert.Contains("<a href=\"\"", html);
+
+            // Only the file's own name is replaced by its MD5, not the same name in a folder.
+            var file = Write(Directory.CreateDirectory(PathOf("page")).Name + "/page.html", html);
+            var renamed = Path.Combine(PathOf("page"), Md5(file) + ".html");
+            normaliser.RenameFile(file);
+            Assert.True(File.Exists(renamed), "renamed to " + renamed);
+        }
     }
 }
