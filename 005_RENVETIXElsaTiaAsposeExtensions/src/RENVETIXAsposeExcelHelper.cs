@@ -348,11 +348,11 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
         /// Freezes a table in one direction (eg top header)
         /// </summary>
         internal void FreezeHeader(Worksheet sheet, int columns, int rows) {            
-            sheet.FreezePanes(1, columns, 1, rows);
+            sheet.FreezePanes(rows, columns, rows, columns);
         }
 
         internal void FreezeHeader(Worksheet sheet, int startColumn, int columns, int startRow, int rows) {            
-            sheet.FreezePanes(startColumn, columns, startRow, rows);
+            sheet.FreezePanes(startRow, startColumn, rows, columns);
         }
 
         /// <summary>

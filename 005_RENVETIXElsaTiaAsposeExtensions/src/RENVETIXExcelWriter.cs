@@ -180,8 +180,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             ParserStates state = ParserStates.NOTHING;
 
             // Anything not caught further in, such as failing to open the input or an
-            // OverflowException from number parsing, is only logged. No callback exception or
-            // status is sent in that case.
+            // OverflowException from number parsing, is logged and reported as CANTPARSE.
             try
             {
                 //open the input file
@@ -521,9 +520,8 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                             // Colours are read with ColorTranslator.FromHtml, so
                                                             // "#RRGGBB" and HTML colour names are accepted. The
                                                             // colour goes on the cell font and, when a run is
-                                                            // active, on that run too. Only FormatException is
-                                                            // caught here, while the background colour catches
-                                                            // any exception.
+                                                            // active, on that run too. An unknown colour is
+                                                            // logged and skipped, as for the background colour.
                                                             Color col = ColorTranslator.FromHtml(textColor);
                                                             cellStyle.Font.Color = col;
                                                             textColorIsSet = true;
@@ -533,7 +531,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                                 usedFontStyle.textColorIsSet = true;
                                                             }
                                                         }
-                                                        catch (FormatException e)
+                                                        catch (Exception e)
                                                         {
                                                             Logger.LogError("exceptionInfo: wrong format at Textcolor, got :" + parser.Value);
                                                             Logger.LogError("exception message " + e.Message);
@@ -609,7 +607,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                                     // usedFontStyle below does not alter ranges already
                                                                     // in the list. The pushed copy holds the outer style
                                                                     // that the matching end tag pops back.
-                                                                    FontStyleRange fontStyle = new FontStyleRange(usedFontStyle, startIndex, textValue.Length);
+                                                                    FontStyleRange fontStyle = new FontStyleRange(usedFontStyle, startIndex, textValue.Length - startIndex);
                                                                     cellStyles.Add(fontStyle);
                                                                     startIndex += textValue.Length;
                                                                     length = 0;
@@ -621,7 +619,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                                     usedFontStyle.textColor = ColorTranslator.FromHtml(textColorString);
                                                                     usedFontStyle.textColorIsSet = true;
                                                                 }
-                                                                catch (FormatException e)
+                                                                catch (Exception e)
                                                                 {
                                                                     Logger.LogError("exceptionInfo: wrong format at Textcolor, got :" + parser.Value);
                                                                     Logger.LogError("exception message " + e.Message);
@@ -666,7 +664,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                             }
                                                             else
                                                             {
-                                                                FontStyleRange fontStyle = new FontStyleRange(usedFontStyle, startIndex, textValue.Length);
+                                                                FontStyleRange fontStyle = new FontStyleRange(usedFontStyle, startIndex, textValue.Length - startIndex);
                                                                 cellStyles.Add(fontStyle);
                                                                 startIndex += textValue.Length;
                                                                 length = 0;
@@ -695,7 +693,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                             }
                                                             else
                                                             {
-                                                                FontStyleRange fontStyle = new FontStyleRange(usedFontStyle, startIndex, textValue.Length);
+                                                                FontStyleRange fontStyle = new FontStyleRange(usedFontStyle, startIndex, textValue.Length - startIndex);
                                                                 cellStyles.Add(fontStyle);
                                                                 startIndex += textValue.Length;
                                                                 length = 0;
@@ -725,7 +723,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                             }
                                                             else
                                                             {
-                                                                FontStyleRange fontStyle = new FontStyleRange(usedFontStyle, startIndex, textValue.Length);
+                                                                FontStyleRange fontStyle = new FontStyleRange(usedFontStyle, startIndex, textValue.Length - startIndex);
                                                                 cellStyles.Add(fontStyle);
                                                                 startIndex += textValue.Length;
                                                                 length = 0;
@@ -745,6 +743,14 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                         // backgroundColor, returns to COL.
                                                         state = ParserStates.BACKGROUNDCOLOR;
                                                         break;
+                                                    // The text of xspan and yspan is the number of
+                                                    // columns or rows the cell spans.
+                                                    case "xspan":
+                                                        state = ParserStates.XSPAN;
+                                                        break;
+                                                    case "yspan":
+                                                        state = ParserStates.YSPAN;
+                                                        break;
                                                     case "italic":
                                                         if (usedFontStyle == null)
                                                         {
@@ -752,7 +758,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                         }
                                                         else
                                                         {
-                                                            FontStyleRange fontStyle = new FontStyleRange(usedFontStyle, startIndex, textValue.Length);
+                                                            FontStyleRange fontStyle = new FontStyleRange(usedFontStyle, startIndex, textValue.Length - startIndex);
                                                             cellStyles.Add(fontStyle);
                                                             startIndex += textValue.Length;
                                                             length = 0;
@@ -772,7 +778,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                         }
                                                         else
                                                         {
-                                                            FontStyleRange fontStyle = new FontStyleRange(usedFontStyle, startIndex, textValue.Length);
+                                                            FontStyleRange fontStyle = new FontStyleRange(usedFontStyle, startIndex, textValue.Length - startIndex);
                                                             cellStyles.Add(fontStyle);
                                                             startIndex += textValue.Length;
                                                             length = 0;
@@ -948,20 +954,18 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                         //it's numeric
                                                         else
                                                         {
-                                                            // Values go through Convert.ToSingle before widening
-                                                            // to double, so only about 7 significant digits
-                                                            // survive. "1234567.89" is stored as 1234567.875,
-                                                            // and "0.1" as 0.100000001490116. Empty text leaves
+                                                            // Values are read as doubles, so "1234567.89" is
+                                                            // stored as it is written. Empty text leaves
                                                             // the cell empty.
                                                             try
                                                             {
                                                                 if (temp.Length > 0)
                                                                 {
-                                                                    // A value outside the float range throws
+                                                                    // A value outside the double range throws
                                                                     // OverflowException on .NET Framework. Only
                                                                     // FormatException is caught here, so that ends the
                                                                     // whole export in the outer handler without saving.
-                                                                    cellSheet[rowIndex, colIndex].PutValue((double)Convert.ToSingle(temp, CultureInfo.InvariantCulture));
+                                                                    cellSheet[rowIndex, colIndex].PutValue(Convert.ToDouble(temp, CultureInfo.InvariantCulture));
                                                                 }
                                                             }
                                                             catch (FormatException e)
@@ -1012,7 +1016,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                         {
                                                             if (temp.Length > 0)
                                                             {
-                                                                cellSheet[rowIndex, colIndex].PutValue((double)Convert.ToSingle(temp, CultureInfo.InvariantCulture));
+                                                                cellSheet[rowIndex, colIndex].PutValue(Convert.ToDouble(temp, CultureInfo.InvariantCulture));
                                                             }
                                                         }
                                                         catch (FormatException e)
@@ -1026,7 +1030,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                         {
                                                             if (temp.Length > 0)
                                                             {
-                                                                cellSheet[rowIndex, colIndex].PutValue((double)Convert.ToSingle(temp, CultureInfo.InvariantCulture));
+                                                                cellSheet[rowIndex, colIndex].PutValue(Convert.ToDouble(temp, CultureInfo.InvariantCulture));
                                                             }
                                                         }
                                                         catch (FormatException e)
@@ -1042,8 +1046,8 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                             {
                                                                 // Spreadsheet percentages are stored as fractions,
                                                                 // so "12.5" becomes 0.125.
-                                                                float percentValue = Convert.ToSingle(temp, CultureInfo.InvariantCulture) / 100f;
-                                                                cellSheet[rowIndex, colIndex].PutValue((double)percentValue);
+                                                                double percentValue = Convert.ToDouble(temp, CultureInfo.InvariantCulture) / 100;
+                                                                cellSheet[rowIndex, colIndex].PutValue(percentValue);
                                                             }
                                                         }
                                                         catch (FormatException e)
@@ -1065,6 +1069,9 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                 // rows at 3, merges rows 2-4 and columns 1-2, and
                                                 // moves colIndex to 2, so the next cell starts at
                                                 // column 3.
+                                                // The style goes on the cell itself, the top-left one
+                                                // of a merge, before colIndex moves past the span.
+                                                ExcelHelper.SetBaseStyle(cellSheet[rowIndex, colIndex], cellStyle, cellBackgroundColor);
                                                 if (span > 1 || rowspan > 1)
                                                 {
                                                     if (rowspan > 1)
@@ -1087,7 +1094,6 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                 span = 1;
                                                 rowspan = 1;
                                                 state = ParserStates.ROW;
-                                                ExcelHelper.SetBaseStyle(cellSheet[rowIndex, colIndex], cellStyle, cellBackgroundColor);
                                                 cellStyle = ExcelHelper.CreateStyle();
                                                 textColorIsSet = false;
                                                 cellBackgroundColor = Color.Transparent;
@@ -1099,9 +1105,10 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                             else if (currentNode == "bold" || currentNode == "italic" || currentNode == "textColor" ||
                                               currentNode == "font" || currentNode == "underline" || currentNode == "strike")
                                             {
-                                                //set styling range for case when Excel cell contains text with more than one different styles
-                                                FontStyleRange fontStyle = new FontStyleRange(usedFontStyle, startIndex, length);
-                                                cellStyles.Add(fontStyle);
+                                                //set styling range for case when Excel cell contains text with more than one different styles;
+                                                //a run element that carried no usable attribute started none
+                                                if (usedFontStyle != null)
+                                                    cellStyles.Add(new FontStyleRange(usedFontStyle, startIndex, length));
                                                 if (usedFontStyles.Count > 0)
                                                 {
                                                     usedFontStyle = usedFontStyles.Pop();
@@ -1191,7 +1198,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                     textColorIsSet = true;
                                                     state = ParserStates.NOTHING;
                                                 }
-                                                catch (FormatException e)
+                                                catch (Exception e)
                                                 {
                                                     Logger.LogError("exceptionInfo: wrong format at Textcolor, got :" + parser.Value);
                                                     Logger.LogError("exception message " + e.Message);
@@ -1348,6 +1355,8 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             {
                 Logger.LogError("exceptionInfo: couldn't open or process xml file:");
                 Logger.LogError("exception message " + e.Message);
+                if (CallbackReceiver != null)
+                    CallbackReceiver.Exception(Exceptions.CANTPARSE, e.Message);
             }
         }
 

@@ -132,10 +132,10 @@ namespace RENVETIX.Tests
         }
 
         private const string Report = "<xml><workbook activeSheet=\"1\"><sheet name=\"First\">"
-            + "<row freeze=\"true\"><col textColor=\"#FF0000\" backgroundColor=\"#000080\" width=\"20\"><bold>Head</bold></col><col span=\"2\">Merged</col></row>"
-            + "<row><col type=\"integer\">42</col><col type=\"float\">3.5</col><col type=\"percentage\">12.5</col><col type=\"date\">2020-01-02</col></row>"
-            + "<row><col rowspan=\"2\">Tall</col><col>x <italic>it</italic> y</col></row></sheet>"
-            + "<sheet name=\"Second\"><row><col>second sheet</col></row></sheet></workbook></xml>";
+            + "<row freeze=\"true\"><col textColor=\"#FF0000\" backgroundColor=\"#000080\" width=\"20\"><bold>Head</bold></col><col span=\"2\" backgroundColor=\"#00FF00\"><font>Merged</font></col></row>"
+            + "<row><col type=\"integer\">42</col><col type=\"float\">3.123456789</col><col type=\"percentage\">12.5</col><col type=\"date\">2020-01-02</col></row>"
+            + "<row><col rowspan=\"2\">Tall</col><col>x <italic>it</italic> y</col><col><xspan>2</xspan>wide</col></row></sheet>"
+            + "<sheet name=\"Second\"><row><col textColor=\"nocolour\">second sheet</col></row></sheet></workbook></xml>";
 
         /// <summary>The font of the text's first run, or the cell's when its text is all in one font.</summary>
         private static IFont RunFont(IWorkbook book, ICell cell) => cell.RichStringCellValue.NumFormattingRuns == 0 ? cell.CellStyle.GetFont(book) : cell.RichStringCellValue is XSSFRichTextString rich
@@ -164,6 +164,8 @@ namespace RENVETIX.Tests
             Assert.Equal(FillPattern.SolidForeground, head.CellStyle.FillPattern);
             Assert.Contains(sheet.MergedRegions, r => r.FormatAsString() == "B1:C1");
             Assert.Contains(sheet.MergedRegions, r => r.FormatAsString() == "A3:A4");
+            Assert.Contains(sheet.MergedRegions, r => r.FormatAsString() == "C3:D3");
+            Assert.Equal(FillPattern.SolidForeground, sheet.GetRow(0).GetCell(1).CellStyle.FillPattern);
             if (format == "ods")
             {
                 // LibreOffice reads the widths back in characters of the machine's default font, so column A's
@@ -184,7 +186,7 @@ namespace RENVETIX.Tests
 
             var values = sheet.GetRow(1);
             Assert.Equal(42, values.GetCell(0).NumericCellValue);
-            Assert.Equal(3.5, values.GetCell(1).NumericCellValue);
+            Assert.Equal(3.123456789, values.GetCell(1).NumericCellValue);
             Assert.Equal(0.125, values.GetCell(2).NumericCellValue, 6);
             Assert.Contains("%", values.GetCell(2).CellStyle.GetDataFormatString());
             Assert.True(DateUtil.IsCellDateFormatted(values.GetCell(3)));
@@ -216,7 +218,7 @@ namespace RENVETIX.Tests
         {
             var target = PathOf("report.csv");
             Run(Write("report.xml", Report), Dir, "writecsv=" + target, "delimiter=|");
-            Assert.Equal("Head|Merged||\r\n42|3.50|12.50%|1/2/20\r\nTall|x it y||\r\n", File.ReadAllText(target));
+            Assert.Equal("Head|Merged||\r\n42|3.12|12.50%|1/2/20\r\nTall|x it y|wide|\r\n", File.ReadAllText(target));
         }
 
         [Fact]
