@@ -68,6 +68,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                         Logger.LogError(message);
                         Logger.LogError(ex.Message);
                     }
+                    filestream.Close();
                     return;
                 }
 
@@ -246,7 +247,8 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             {
                 Console.WriteLine("exceptionInfo: couldn't open xml file:");
                 Console.WriteLine("exception message " + ex.Message);
-                CallbackReceiver.Status(1);
+                if (CallbackReceiver != null)
+                    CallbackReceiver.Status(1);
             }
                   
         }

@@ -21,7 +21,8 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
         }
 
         /// <summary>
-        /// converts a HTML file into a docx file
+        /// converts a HTML file into the format of the output file's extension, a docx file when
+        /// the extension names no format
         /// </summary>
         /// <param name="htmlInFile">the input file, script: .htm .html urls, also .doc and .docx files to provide compatibility with WDW</param>
         /// <param name="docOutFile">the output file, discover at runtime: .pdf .doc .docx others that Aspose supports</param>
@@ -70,7 +71,8 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                 try {
                     // Save warnings also go to the handler.
                     doc.WarningCallback = ch;
-                    doc.Save(docOutFile, SaveFormat.Docx);
+                    SaveFormat format;
+                    doc.Save(docOutFile, Enum.TryParse(Path.GetExtension(docOutFile).TrimStart('.'), true, out format) ? format : SaveFormat.Docx);
                     // success is set only here, so every catch path returns false.
                     success = true;
                 }

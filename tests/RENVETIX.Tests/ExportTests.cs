@@ -71,6 +71,10 @@ namespace RENVETIX.Tests
             Assert.Contains("exceptionInfo:", output);
             Assert.Empty(Printed(output, "url"));
             Assert.False(File.Exists(PathOf("missing/report.docx")));
+
+            // Called without a callback, a missing input is only printed.
+            new RENVETIXWordWriter(null).ExportWord(PathOf("missing.html"), PathOf("report.pdf"), RENVETIXDocFormats.REPORTPDF);
+            Assert.False(File.Exists(PathOf("report.pdf")));
         }
 
         [Fact]
@@ -90,6 +94,10 @@ namespace RENVETIX.Tests
             Assert.Contains("<w:color w:val=\"FF0000\"/>", Entry(target, "word/document.xml"));
             using (var zip = ZipFile.OpenRead(target))
                 Assert.Contains(zip.Entries, e => e.FullName.StartsWith("word/media/"));
+
+            // The output takes the format that its extension names.
+            Run(page, Dir, "converthtmlto=" + PathOf("page.pdf"));
+            Assert.Equal("%PDF", File.ReadAllText(PathOf("page.pdf")).Substring(0, 4));
         }
 
         [Fact]
