@@ -84,10 +84,9 @@ namespace RENVETIX
             result._TempDir = enumerator.Current;
             while (enumerator.MoveNext())
             {
-                // Splitting on '=' keeps only the first two parts, so a value containing '=' is
-                // cut at its second '='. Split never returns an empty array, so the Length check
-                // never skips.
-                var section = enumerator.Current.Split('=');
+                // Only the first '=' splits, so a value may contain '=' itself. Split never
+                // returns an empty array, so the Length check never skips.
+                var section = enumerator.Current.Split(new[] { '=' }, 2);
                 if (section.Length == 0)
                     continue;
                 var key = section[0].ToLower();
@@ -102,23 +101,23 @@ namespace RENVETIX
                     case "survey":
                         result.ExportFormat = RENVETIXExportFormats.SURVEY;
                         // Only the first character of the value becomes the separator. An empty
-                        // value such as "survey=" makes value[0] throw an index exception.
-                        result.Separator = value?[0] ?? DefaultSeparator;
+                        // value such as "survey=" keeps the default separator.
+                        result.Separator = string.IsNullOrEmpty(value) ? DefaultSeparator : value[0];
                         result.Command = "convert";
                         break;
                     case "importcodebook":
                         result.ExportFormat = RENVETIXExportFormats.CODEBOOK;
-                        result.Separator = value?[0] ?? DefaultSeparator;
+                        result.Separator = string.IsNullOrEmpty(value) ? DefaultSeparator : value[0];
                         result.Command = "convert";
                         break;
                     case "importdocumentgroups":
                         result.ExportFormat = RENVETIXExportFormats.DOCUMENTGROUPS;
-                        result.Separator = value?[0] ?? DefaultSeparator;
+                        result.Separator = string.IsNullOrEmpty(value) ? DefaultSeparator : value[0];
                         result.Command = "convert";
                         break;
                     case "importexcel":
                         result.ExportFormat = RENVETIXExportFormats.EXCELIMPORT;
-                        result.Separator = value?[0] ?? DefaultSeparator;
+                        result.Separator = string.IsNullOrEmpty(value) ? DefaultSeparator : value[0];
                         result.Command = "convert";
                         break;
                     case "logpath":
@@ -136,7 +135,7 @@ namespace RENVETIX
                     case "delimiter":
                         // Options are applied in order, so a later delimiter overrides the
                         // separator set by an earlier import option, and the reverse.
-                        result.Separator = value?[0] ?? DefaultSeparator;
+                        result.Separator = string.IsNullOrEmpty(value) ? DefaultSeparator : value[0];
                         break;
                     case "encoding":
                         result.EncodingString = value;
