@@ -130,12 +130,14 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             }
             catch(CellsException ce)
             {
-                // Only the password-required message is reported to the UI. Any other Aspose cell
-                // error ends the conversion silently.
+                // The password-required message is reported as PROTECTED, any other Aspose cell
+                // error as ASSETERROR with its message, as the row counter does.
                 if (ce.Message == "Please provide password for the Workbook file." && CallbackReceiver != null)
                 {
                     CallbackReceiver.Exception(Exceptions.PROTECTED);
                 }
+                else if (CallbackReceiver != null)
+                    CallbackReceiver.Exception(Exceptions.ASSETERROR, ce.Message);
                 return;
             }
      
@@ -226,7 +228,8 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             ++CellCount;
             if (cell.IsFormula)
                 ++FormulaCount;
-            ++StringCount;
+            if (cell.Type == CellValueType.IsString)
+                ++StringCount;
 
             // Looking at header columns - the first character gives the column type:
             // null or empty column, or "<" = IGNORE
