@@ -87,8 +87,6 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             try
             {
                 var pmd5 = BitConverter.ToString(PartialMD5.ComputeHash(outfile)).Replace("-", string.Empty);
-                string filename = System.IO.Path.GetFileNameWithoutExtension(outfile);
-
                 // Only the file name is replaced; the folders stay as they are.
                 newFilename = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(outfile), pmd5 + System.IO.Path.GetExtension(outfile));
 
@@ -808,8 +806,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 
                                 case "hr":
                                     // A rule nested inside other elements is moved out before its
-                                    // ancestor that stands in body, or appended to body when that
-                                    // is the found parent.
+                                    // ancestor that stands in body.
                                     if (string.Equals(currentNode.ParentNode.Name, "body", StringComparison.OrdinalIgnoreCase))
                                         break;
 
@@ -818,14 +815,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                     while (hrParent.ParentNode != null && !string.Equals(hrParent.ParentNode.Name, "body", StringComparison.OrdinalIgnoreCase))
                                         hrParent = hrParent.ParentNode;
                                     var hrClone = currentNode.Clone();
-                                    if (hrParent != null && string.Equals(hrParent.Name, "body", StringComparison.OrdinalIgnoreCase))
-                                    {
-                                        hrParent.AppendChild(hrClone);
-                                    }
-                                    else
-                                    {
-                                        hrParent.ParentNode.InsertBefore(hrClone, hrParent);
-                                    }
+                                    hrParent.ParentNode.InsertBefore(hrClone, hrParent);
                                     RemoveNode(currentNode);
                                     nodesWereChanged = true;
                                     break;

@@ -141,7 +141,8 @@ namespace RENVETIX.Tests
             Assert.Contains("<a href=\"\"", html);
 
             // Only the file's own name is replaced by its MD5, not the same name in a folder.
-            var file = Write(Directory.CreateDirectory(PathOf("page")).Name + "/page.html", html);
+            Directory.CreateDirectory(PathOf("page"));
+            var file = Write("page/page.html", html);
             var renamed = Path.Combine(PathOf("page"), Md5(file) + ".html");
             normaliser.RenameFile(file);
             Assert.True(File.Exists(renamed), "renamed to " + renamed);
