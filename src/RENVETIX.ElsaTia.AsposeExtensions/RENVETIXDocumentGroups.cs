@@ -19,7 +19,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 /// <para>Group names starting with a single pound sign # take the comma-separated cell values as subgroups. A literal leading # must be doubled within the group name i.e. "##12" instead of "#12".</para>
 /// <para>Example file: San_Example_Grounded_Theory.xlsx</para>
 /// </summary>
-    public class IxriDex : RENVETIXItemImporter<RENVETIXDocumentGroupItem>
+    public class RENVETIXDocumentGroupImporter : RENVETIXItemImporter<RENVETIXDocumentGroupItem>
     {
         //------------------------------------
         protected List<String> Titles;
@@ -37,7 +37,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
         /// <seealso cref="RENVETIXItemExporter{T}"/>
         /// <seealso cref="RENVETIXItemImporter{T}"/>
         /// <seealso cref="IConverterCallback"/>
-        public IxriDex(IConverterCallback callback) : base(callback) { }
+        public RENVETIXDocumentGroupImporter(IConverterCallback callback) : base(callback) { }
 
         /// <summary>
         /// Handles the import operation.

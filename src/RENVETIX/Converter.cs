@@ -106,7 +106,7 @@ namespace RENVETIX
         }
         public void ImportCodebook(string sourceFile, string separator = ";")
         {
-            var importer = new DraneRex(Callback);
+            var importer = new RENVETIXCodeBookImporter(Callback);
             var outDir = CreateOutdir(this.TempDir);
             // On a failed import, Finished is not signalled and no XML is written.
             if (!importer.Import(sourceFile, outDir, separator[0]))
@@ -153,7 +153,7 @@ namespace RENVETIX
 
         public void ImportDocumentGroups(string sourceFile, string separator = ";")
         {
-            var importer = new ElsaTia.AsposeExtensions.IxriDex(Callback);
+            var importer = new ElsaTia.AsposeExtensions.RENVETIXDocumentGroupImporter(Callback);
             var outDir = CreateOutdir(this.TempDir);
             importer.Import(sourceFile, outDir, separator[0]);
             // Unlike ImportCodebook, XML is written even if Import fails.

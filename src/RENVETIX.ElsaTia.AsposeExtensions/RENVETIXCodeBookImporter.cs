@@ -7,13 +7,13 @@ using System.Text;
 
 namespace RENVETIX.ElsaTia.AsposeExtensions
 {
-    public class DraneRex : RENVETIXItemImporter<RENVETIXCodeListItem>
+    public class RENVETIXCodeBookImporter : RENVETIXItemImporter<RENVETIXCodeListItem>
     {
 
         RENVETIXExcelRowCounter RowCounter;
         Int32 FreezeRow;
 
-        public DraneRex(IConverterCallback callback) : base(callback) { }
+        public RENVETIXCodeBookImporter(IConverterCallback callback) : base(callback) { }
 
         public bool Import(String name, String outDir, Char separator)
         {
