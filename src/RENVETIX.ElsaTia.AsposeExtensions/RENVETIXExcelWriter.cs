@@ -1370,22 +1370,22 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             switch (typeString.ToLower())
             {
                 case "integer":
-                    cellType = (int)RENVETIX.ElsaTia.AsposeExtensions.SpreadSheetCellTypes.CellTypeInteger;
+                    cellType = (int)SpreadSheetCellTypes.CellTypeInteger;
                     break;
                 case "float":
-                    cellType = (int)RENVETIX.ElsaTia.AsposeExtensions.SpreadSheetCellTypes.CellTypeFloat;
+                    cellType = (int)SpreadSheetCellTypes.CellTypeFloat;
                     break;
                 case "currency":
-                    cellType = (int)RENVETIX.ElsaTia.AsposeExtensions.SpreadSheetCellTypes.CellTypeCurrency;
+                    cellType = (int)SpreadSheetCellTypes.CellTypeCurrency;
                     break;
                 case "percentage":
-                    cellType = (int)RENVETIX.ElsaTia.AsposeExtensions.SpreadSheetCellTypes.CellTypePercentage;
+                    cellType = (int)SpreadSheetCellTypes.CellTypePercentage;
                     break;
                 case "date":
-                    cellType = (int)RENVETIX.ElsaTia.AsposeExtensions.SpreadSheetCellTypes.CellTypeDate;
+                    cellType = (int)SpreadSheetCellTypes.CellTypeDate;
                     break;
                 default:
-                    cellType = (int)RENVETIX.ElsaTia.AsposeExtensions.SpreadSheetCellTypes.CellTypeString;
+                    cellType = (int)SpreadSheetCellTypes.CellTypeString;
                     break;
             }
             return cellType;

@@ -13,7 +13,7 @@ namespace RENVETIX
     {
         private string Command;
         private char Separator = DefaultSeparator;
-        private ElsaTia.AsposeExtensions.SpreadSheetFormats SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.EXCEL;
+        private SpreadSheetFormats SpreadSheetFormat = SpreadSheetFormats.EXCEL;
         private const char DefaultSeparator = ';';
         private RENVETIXExportFormats ExportFormat;
         private RENVETIXDocFormats DocumentFormat;
@@ -145,25 +145,25 @@ namespace RENVETIX
                         // survive the command line. For example, "a%20b.xls" becomes "a b.xls".
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
                         result.ExportFormat = RENVETIXExportFormats.REPORTEXCEL;
-                        result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.EXCEL;
+                        result.SpreadSheetFormat = SpreadSheetFormats.EXCEL;
                         result.Command = "convert";
                         break;
                     case "writeexcelxml":
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
                         result.ExportFormat = RENVETIXExportFormats.REPORTEXCEL;
-                        result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.EXCELXML;
+                        result.SpreadSheetFormat = SpreadSheetFormats.EXCELXML;
                         result.Command = "convert";
                         break;
                     case "writeopenoffice":
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
                         result.ExportFormat = RENVETIXExportFormats.REPORTEXCEL;
-                        result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.OPENOFFICE;
+                        result.SpreadSheetFormat = SpreadSheetFormats.OPENOFFICE;
                         result.Command = "convert";
                         break;
                     case "writecsv":
                         result.OutFileName = System.Web.HttpUtility.UrlDecode(value);
                         result.ExportFormat = RENVETIXExportFormats.REPORTEXCEL;
-                        result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.CSV;
+                        result.SpreadSheetFormat = SpreadSheetFormats.CSV;
                         result.Command = "convert";
                         break;
                     case "exportdoc":
@@ -222,7 +222,7 @@ namespace RENVETIX
             if (result.Command == null && result.SourceFile != null)
             {
                 result.ExportFormat = default(RENVETIXExportFormats);
-                result.SpreadSheetFormat = ElsaTia.AsposeExtensions.SpreadSheetFormats.EXCEL;
+                result.SpreadSheetFormat = SpreadSheetFormats.EXCEL;
                 result.DocumentFormat = RENVETIXDocFormats.REPORTDOC;
                 result.Command = "convert";
             }

@@ -29,9 +29,9 @@ namespace RENVETIX
         /// <summary>
         /// Computed once per process from the library assemblies and the two Aspose build versions.
         /// </summary>
-        public static string VersionInfo { get; } = $"{typeof(ElsaTia.AsposeExtensions.HtmlConverter).Assembly.GetName()}\n" +
-                                                    $"{typeof(ElsaTia.AsposeExtensions.RENVETIXExcelWriter).Assembly.GetName()}\n" +
-                                                    $"{typeof(ElsaTia.AsposeExtensions.RENVETIXSurveyImporter).Assembly.GetName()}\n" +
+        public static string VersionInfo { get; } = $"{typeof(HtmlConverter).Assembly.GetName()}\n" +
+                                                    $"{typeof(RENVETIXExcelWriter).Assembly.GetName()}\n" +
+                                                    $"{typeof(RENVETIXSurveyImporter).Assembly.GetName()}\n" +
                                                     $"aspose words version: {Aspose.Words.BuildVersionInfo.Version}\n" +
                                                     $"aspose imaging version: {Aspose.Imaging.BuildVersionInfo.FileVersion}";
 
@@ -85,22 +85,22 @@ namespace RENVETIX
 
         public void ExportExcel(string sourceFile, string targetFile, int spreadSheetFormat, string separator = ";")
         {
-            var renvetixErw = new ElsaTia.AsposeExtensions.RENVETIXExcelWriter(Callback);
-            var spreadsheetformat = (ElsaTia.AsposeExtensions.SpreadSheetFormats)spreadSheetFormat;
-            renvetixErw.ExportExcel(sourceFile, targetFile, spreadsheetformat, separator[0]);
+            var writer = new RENVETIXExcelWriter(Callback);
+            var spreadsheetformat = (SpreadSheetFormats)spreadSheetFormat;
+            writer.ExportExcel(sourceFile, targetFile, spreadsheetformat, separator[0]);
             Callback.Finished(sourceFile);
         }
         public void ExportWord(string sourceFile, string targetFile, int documentFormat)
         {
-            var renvetixErw = new ElsaTia.AsposeExtensions.RENVETIXWordWriter(Callback);
+            var writer = new RENVETIXWordWriter(Callback);
             var documentformat = (RENVETIXDocFormats)documentFormat;
-            renvetixErw.ExportWord(sourceFile, targetFile, documentformat);
+            writer.ExportWord(sourceFile, targetFile, documentformat);
             Callback.Finished(sourceFile);
         }
 
         public void ConvertToWord(string sourceFile, string targetFile)
         {
-            var renvetixHtmlToDocConverter = new ElsaTia.AsposeExtensions.SSDHTMLToDocWriter(Callback);
+            var renvetixHtmlToDocConverter = new SSDHTMLToDocWriter(Callback);
             renvetixHtmlToDocConverter.convertHTMLtoDocx(sourceFile, targetFile);
             Callback.Finished(sourceFile);
         }
@@ -126,7 +126,7 @@ namespace RENVETIX
 
         public void ImportF4(string sourceFile)
         {
-            var importer = new ElsaTia.AsposeExtensions.SSDF4Converter(Callback);
+            var importer = new SSDF4Converter(Callback);
             var outFile = ValidatedOutfileName(TempDir);
             importer.Convert(sourceFile, outFile);
             Callback.Finished(sourceFile);
@@ -153,7 +153,7 @@ namespace RENVETIX
 
         public void ImportDocumentGroups(string sourceFile, string separator = ";")
         {
-            var importer = new ElsaTia.AsposeExtensions.RENVETIXDocumentGroupImporter(Callback);
+            var importer = new RENVETIXDocumentGroupImporter(Callback);
             var outDir = CreateOutdir(this.TempDir);
             importer.Import(sourceFile, outDir, separator[0]);
             // Unlike ImportCodebook, XML is written even if Import fails.
@@ -169,7 +169,7 @@ namespace RENVETIX
             // go through the HTML converter.
             if (Path.GetExtension(sourceFile)?.ToUpper() == ".TXT")
             {
-                var converter = new ElsaTia.AsposeExtensions.RENVETIXPureTextConverter(Callback);
+                var converter = new RENVETIXPureTextConverter(Callback);
                 converter.application = Application;
                 converter.applicationVersion = ApplicationVersion;
                 converter.originalFile = sourceFile;
@@ -179,7 +179,7 @@ namespace RENVETIX
                 Callback.Finished(sourceFile);
                 return;
             }
-            var htmlConverter = new ElsaTia.AsposeExtensions.HtmlConverter(Callback)
+            var htmlConverter = new HtmlConverter(Callback)
             {
                 application = Application,
                 applicationVersion = ApplicationVersion,
@@ -219,7 +219,7 @@ namespace RENVETIX
             }
             catch (Exception ex)
             {
-                ElsaTia.AsposeExtensions.Logger.LogError(ex + "\nException caught.");
+                Logger.LogError(ex + "\nException caught.");
             }
         }
     }
