@@ -15,7 +15,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 
         protected int AtlasID = 0; //0 reserved for body
         protected StringBuilder AtlasIDBuilder;
-        protected uint Spanner = 0;
+        protected uint RemovedSpans = 0;
         protected uint recursionCounter;
 
         protected Dictionary<string, string> Filelist;
@@ -116,7 +116,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             doc.LoadHtml(html);
             doc.OptionDefaultStreamEncoding = Encoding.UTF8;
 
-            Spanner = 0;
+            RemovedSpans = 0;
 
             var head = doc.DocumentNode.SelectSingleNode("//head");
             if (head == null)
@@ -287,7 +287,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                     // becomes p(a), div, p(b). Only the first node of a split
                                     // keeps any id attribute unchanged; each clone carries a copy
                                     // of it until FindAnchorIDs runs.
-                                    lastNode = (HtmlNode)ParentNode.CloneNode(false);
+                                    lastNode = ParentNode.CloneNode(false);
                                     ParentNode.ParentNode.InsertAfter(lastNode, childnode);
                                 }
                                 else if (!lastNode.Equals(ParentNode))
@@ -528,7 +528,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 
                                         RemoveNode(currentNode);
                                         span = null;
-                                        Spanner++;
+                                        RemovedSpans++;
                                         nodesWereChanged = true;
                                         break;
                                     }
@@ -1020,7 +1020,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 
                                         currentnode.Remove();
 
-                                        Spanner++;
+                                        RemovedSpans++;
                                         changesDone = true;
                                     }
                                 }
@@ -1436,9 +1436,9 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 
             if (nodes != null)
             {
-                var appendAtomos = nodes.ToList();
+                var nodeList = nodes.ToList();
 
-                foreach (var node in appendAtomos)
+                foreach (var node in nodeList)
                 {
                     if (node.HasAttributes)
                     {
@@ -1458,7 +1458,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                         this.AtlasID++;
                     }
                 }
-                appendAtomos.Clear();
+                nodeList.Clear();
             }
 
             string body = doc.DocumentNode.OuterHtml;
@@ -1471,14 +1471,14 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             // "<br>" becomes "<br/>" and "<img src=a>" becomes "<img src=a/>". A tag that already
             // ends in "/>" keeps its slash inside $1 and gains a second one. "<col " needs the
             // trailing space so that "<colgroup>" is not matched.
-            string hcani = Regex.Replace(Regex.Replace(Regex.Replace(Regex.Replace(Regex.Replace(body,
+            string selfClosed = Regex.Replace(Regex.Replace(Regex.Replace(Regex.Replace(Regex.Replace(body,
                 "<meta(.*?)>", "<meta$1/>"),
                 "<br(.*?)>", "<br$1/>"),
                 "<img(.*?)>", "<img$1/>"),
                 "<hr(.*?)>", "<hr$1/>"),
                 "<col (.*?)>", "<col $1/>");
 
-            return hcani.Normalize(NormalizationForm.FormC);
+            return selfClosed.Normalize(NormalizationForm.FormC);
         }
 
         public void setDocumentName(string filepath)
@@ -1491,7 +1491,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             // The calling assembly's full name has the form "Name, Version=x, ...". Element 0 is
             // the name, and the value after '=' in element 1 is the version.
             string[] assemblyMeta = System.Reflection.Assembly.GetCallingAssembly().FullName.Split(',');
-            string[] assemblyVersion = assemblyMeta[1].ToString().Split('=');
+            string[] assemblyVersion = assemblyMeta[1].Split('=');
 
             name = assemblyMeta[0];
             version = assemblyVersion[1];
