@@ -95,7 +95,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                 if (CallbackReceiver != null)
                 {
                     CallbackReceiver.Url(newFilename);
-                    CallbackReceiver.Status(0);
+                    CallbackReceiver.Status((int)ReturnCodes.COMPLETED);
                 }
             }
             catch (Exception e)

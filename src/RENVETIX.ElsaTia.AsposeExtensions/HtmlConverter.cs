@@ -139,8 +139,6 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                     // transparent areas white instead of black.
                     gfx.Clear(System.Drawing.Color.White);
                     Rectangle finalImageFrame = new Rectangle(0, 0, finalImage.Width, finalImage.Height);
-                    var imageattr = new System.Drawing.Imaging.ImageAttributes();
-                    imageattr.SetWrapMode(WrapMode.TileFlipXY);
                     gfx.DrawImage(converted, finalImageFrame);
                     converted.Dispose();
                     aspyimage.Dispose();

@@ -286,7 +286,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                         }
 
                                         //let these come after sheet, rest is handled by switch
-                                        else if ((int)state > 0)
+                                        else if (state > ParserStates.NOTHING)
                                         {
                                             //equal to <row>
                                             if (currentNode == "row")
@@ -1338,7 +1338,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                     if (CallbackReceiver != null)
                     {
                         CallbackReceiver.Url(outfile);
-                        CallbackReceiver.Status(0);
+                        CallbackReceiver.Status((int)ReturnCodes.COMPLETED);
                     }
                     #endregion
                 }

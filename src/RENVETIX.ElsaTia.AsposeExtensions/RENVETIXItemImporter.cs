@@ -50,7 +50,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             if (CallbackReceiver != null)
             {
                 CallbackReceiver.Url(outputPath);
-                CallbackReceiver.Status(0);
+                CallbackReceiver.Status((int)ReturnCodes.COMPLETED);
             }
         }
     }

@@ -192,7 +192,6 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                 return false;
             }
 
-            int count = myworkbook.Worksheets.Count;
             // No maximum is sent for zero or one counted rows. For example, 11 rows with
             // ignoreHeader give a maximum of 10.
             if (RowCount > 1 && Callback != null)

@@ -141,8 +141,6 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                 return;
             }
      
-            WorksheetCollection wsc = workbook.Worksheets;
-            int wsCount = wsc.Count;
             // StartRow exports only the previous row, so the last data row has to be exported
             // here, after loading finishes.
             if (CurrentRow > 0 && IsValidRow) CurrentPD.Export(Outdir);

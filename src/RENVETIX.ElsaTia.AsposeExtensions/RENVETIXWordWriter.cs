@@ -240,7 +240,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                 }
 
                 if (CallbackReceiver != null) {
-                    CallbackReceiver.Status(0);
+                    CallbackReceiver.Status((int)ReturnCodes.COMPLETED);
                 }
             }
             catch (Exception ex)

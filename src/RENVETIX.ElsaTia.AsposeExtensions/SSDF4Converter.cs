@@ -110,7 +110,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 			if (CallbackReceiver != null)
 			{
 				CallbackReceiver.Url(outfile + ".xml");
-				CallbackReceiver.Status(0);
+				CallbackReceiver.Status((int)ReturnCodes.COMPLETED);
 			}
 		}
 

@@ -117,7 +117,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 
             // log 
             if (CallbackReceiver != null) {
-                CallbackReceiver.Status(0);
+                CallbackReceiver.Status((int)ReturnCodes.COMPLETED);
             }
 
             return success;
