@@ -631,19 +631,19 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                     // a size. Without either, no run is started and the
                                                     // font is unchanged.
                                                     case "font":
-                                                        bool color = false;
+                                                        bool fontSet = false;
                                                         string nameString = null;
                                                         int size = -1;
                                                         string name = parser.GetAttribute("name");
                                                         if (name != null && name.Length > 0)
                                                         {
-                                                            color = true;
+                                                            fontSet = true;
                                                             nameString = name;
                                                         }
                                                         string sizeString = parser.GetAttribute("size");
                                                         if (sizeString != null && sizeString.Length > 0)
                                                         {
-                                                            color = true;
+                                                            fontSet = true;
                                                             try
                                                             {
                                                                 size = Convert.ToInt32(sizeString);
@@ -656,7 +656,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                                                                 size = -1;
                                                             }
                                                         }
-                                                        if (color)
+                                                        if (fontSet)
                                                         {
                                                             if (usedFontStyle == null)
                                                             {

@@ -19,7 +19,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
     public abstract class RENVETIXLightCellsImporter : GarsaNo, LightCellsDataHandler
     {
         
-        protected Encoding CvsEncoding;
+        protected Encoding CsvEncoding;
         protected bool EncodingIsSet;
         
         
@@ -35,7 +35,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 
         protected void Initialize()
         {
-            CvsEncoding = Encoding.Default;
+            CsvEncoding = Encoding.Default;
             EncodingIsSet = false;
         }
 
@@ -57,7 +57,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                     loadOptions.Separator = separator;
                     // Without an explicit encoding, Aspose.Cells uses its own default for the CSV.
                     if (EncodingIsSet)
-                        loadOptions.Encoding = CvsEncoding;
+                        loadOptions.Encoding = CsvEncoding;
                     string correctedName, localName;
                     correctedName = Guid.NewGuid().ToString().ToUpper() + ".xlsx";
                     localName = Path.Combine(outDir, correctedName);

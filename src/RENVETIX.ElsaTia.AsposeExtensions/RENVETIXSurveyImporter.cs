@@ -91,7 +91,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             CurrentPD.Name = "" + 1;
             Comments = new Dictionary<string,RENVETIXComment>();
             Headers = new Dictionary<int,RENVETIXHeaderCell>();
-            CvsEncoding = Encoding.Default;
+            CsvEncoding = Encoding.Default;
             EncodingIsSet = false;
             stringBuilder = new StringBuilder();
         }
@@ -470,7 +470,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
         {
             // A chosen encoding is marked as set, so it is used instead of the default when a CSV
             // is read.
-            CvsEncoding = e;
+            CsvEncoding = e;
             EncodingIsSet = true;
         }
 

@@ -101,53 +101,53 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                         // Page settings of the default printer. Reading its PaperSize throws
                         // InvalidPrinterException when no printer is installed, which selects the
                         // region fallback.
-                        PageSettings settings2 = new PageSettings(settings);
+                        PageSettings pageSettings = new PageSettings(settings);
 
                         try
                         {
                             // Paper names are matched exactly and case-sensitively. Any other name
                             // becomes a custom size taken from the printer.
-                            if(settings2.PaperSize.PaperName.Equals("A3")){
+                            if(pageSettings.PaperSize.PaperName.Equals("A3")){
                                 ps.PaperSize = PaperSize.A3;
-                            } else if (settings2.PaperSize.PaperName.Equals("A4")){
+                            } else if (pageSettings.PaperSize.PaperName.Equals("A4")){
                                 ps.PaperSize = PaperSize.A4;
-                            } else if (settings2.PaperSize.PaperName.Equals("A5")){
+                            } else if (pageSettings.PaperSize.PaperName.Equals("A5")){
                                 ps.PaperSize = PaperSize.A5;
-                            } else if (settings2.PaperSize.PaperName.Equals("B4")){
+                            } else if (pageSettings.PaperSize.PaperName.Equals("B4")){
                                 ps.PaperSize = PaperSize.B4;
-                            } else if (settings2.PaperSize.PaperName.Equals("B5")){
+                            } else if (pageSettings.PaperSize.PaperName.Equals("B5")){
                                 ps.PaperSize = PaperSize.B5;
-                            } else if (settings2.PaperSize.PaperName.Equals("Executive")){
+                            } else if (pageSettings.PaperSize.PaperName.Equals("Executive")){
                                 ps.PaperSize = PaperSize.Executive;
-                            } else if (settings2.PaperSize.PaperName.Equals("Legal")){
+                            } else if (pageSettings.PaperSize.PaperName.Equals("Legal")){
                                 ps.PaperSize = PaperSize.Legal;
-                            } else if (settings2.PaperSize.PaperName.Equals("Letter")){
+                            } else if (pageSettings.PaperSize.PaperName.Equals("Letter")){
                                 ps.PaperSize = PaperSize.Letter;
                             } else {
                                 ps.PaperSize = PaperSize.Custom;
                                 // System.Drawing sizes are in hundredths of an inch and Aspose
                                 // sizes are in points, so Letter's 850 x 1100 becomes 612 x 792
                                 // points.
-                                ps.PageWidth  = (settings2.PaperSize.Width  / 100.0) * 72.0;
-                                ps.PageHeight = (settings2.PaperSize.Height / 100.0) * 72.0;
+                                ps.PageWidth  = (pageSettings.PaperSize.Width  / 100.0) * 72.0;
+                                ps.PageHeight = (pageSettings.PaperSize.Height / 100.0) * 72.0;
                             }
 
                             // Printer margins replace the 2 cm defaults using the same conversion,
                             // so 100 becomes 72 points (one inch).
-                            ps.TopMargin    = (settings2.Margins.Top    / 100.0) * 72.0;
-                            ps.BottomMargin = (settings2.Margins.Bottom / 100.0) * 72.0;
-                            ps.LeftMargin   = (settings2.Margins.Left   / 100.0) * 72.0;
-                            ps.RightMargin  = (settings2.Margins.Right  / 100.0) * 72.0;
+                            ps.TopMargin    = (pageSettings.Margins.Top    / 100.0) * 72.0;
+                            ps.BottomMargin = (pageSettings.Margins.Bottom / 100.0) * 72.0;
+                            ps.LeftMargin   = (pageSettings.Margins.Left   / 100.0) * 72.0;
+                            ps.RightMargin  = (pageSettings.Margins.Right  / 100.0) * 72.0;
 
                         }
                         catch (InvalidPrinterException e)
                         {
 
                             // basic handling of USA vs. other 
-                            RegionInfo myRI1 = RegionInfo.CurrentRegion;
+                            RegionInfo region = RegionInfo.CurrentRegion;
                             // Compares the English region name, so the result does not depend on
                             // the UI language.
-                            if (myRI1.EnglishName.Equals("United States") || myRI1.EnglishName.Equals("Canada") || myRI1.EnglishName.Equals("Mexico"))
+                            if (region.EnglishName.Equals("United States") || region.EnglishName.Equals("Canada") || region.EnglishName.Equals("Mexico"))
                             {
                                 ps.PaperSize = PaperSize.Letter;
                             }

@@ -56,7 +56,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 
 
 		/// <summary>
-		/// The input is converted twice: first with an unknown format so Analyze2 can detect it,
+		/// The input is converted twice: first with an unknown format so Analyze can detect it,
 		/// then again with the detected format so the HTML output is rendered for that format.
 		/// </summary>
 		public void Convert(string infile, string outfile, TimestampFormat format = TimestampFormat.Unknown)
@@ -89,7 +89,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             }
 
 			// Overwrites format with the detected one, which the second pass then uses.
-			SSDF4TranscriptionToXML transcriptAnalyzer = Analyze2(tempHtmlFile, ref format);
+			SSDF4TranscriptionToXML transcriptAnalyzer = Analyze(tempHtmlFile, ref format);
 			if (stc != null)
 			{
 				stc.ParseText(infile, tempHtmlFile);
@@ -125,7 +125,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                 htmlConverter.ProcessResult(outfile, Path.GetDirectoryName(outfile), TimestampFormat.Unknown);
             }
 
-            SSDF4TranscriptionToXML transcriptAnalyzer = Analyze2(outfile, ref format);
+            SSDF4TranscriptionToXML transcriptAnalyzer = Analyze(outfile, ref format);
             if (htmlConverter.Convert(infile, outfile, "", ""))
             {
                 htmlConverter.ProcessResult(outfile, Path.GetDirectoryName(outfile), format);
@@ -143,7 +143,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 		/// timecodes and text segments. When format is Unknown on entry, the detected format is
 		/// written back through it.
 		/// </summary>
-		private SSDF4TranscriptionToXML Analyze2(string infilePath, ref TimestampFormat format)
+		private SSDF4TranscriptionToXML Analyze(string infilePath, ref TimestampFormat format)
 		{
 			SSDF4TranscriptionToXML transcript = new SSDF4TranscriptionToXML();
 			string mediaFileUrl = FindMediaFileUrl(infilePath);
