@@ -140,15 +140,15 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
             // 15 becomes DateFormat.Default's value. Index 4 becomes 2 and 9 becomes 10, while any
             // other index is kept.
             int number            = style.Number;
-            if (number == 1) {
+            if (number == (int)SpreadSheetCellTypes.CellTypeInteger) {
                 SetNumberStyle(cell);
-            } else if (number == 4) {
+            } else if (number == (int)SpreadSheetCellTypes.CellTypeFloat) {
                 SetFloatStyle(cell);
-            } else if (number == 15) {
+            } else if (number == (int)SpreadSheetCellTypes.CellTypeDate) {
                 SetDateStyle(cell, DateFormat.Default);
-            } else if (number == 6) {
+            } else if (number == (int)SpreadSheetCellTypes.CellTypeCurrency) {
                 SetCurrencyStyle(cell);
-            } else if (number == 9) {
+            } else if (number == (int)SpreadSheetCellTypes.CellTypePercentage) {
                 SetPercentStyle(cell);
             }
         }
@@ -221,7 +221,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 
         internal void SetNumberStyle(Cell cell) {
             Style style            = cell.GetStyle();
-            style.Number = 1;
+            style.Number = (int)SpreadSheetCellTypes.CellTypeInteger;
             cell.SetStyle(style);
         }
 
@@ -233,7 +233,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
 
         internal void SetCurrencyStyle(Cell cell) {
             Style style            = cell.GetStyle();            
-            style.Number           = 6;
+            style.Number           = (int)SpreadSheetCellTypes.CellTypeCurrency;
             cell.SetStyle(style);
         }
 

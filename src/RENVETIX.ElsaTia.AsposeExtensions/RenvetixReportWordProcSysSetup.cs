@@ -24,12 +24,12 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
     public enum DateFormat
     {
         /// <summary>
-        /// OR with 0 leaves each value unchanged, so these are exactly 14 to 17.
+        /// Exactly 14 to 17, the built-in date format indices that SetDateStyle stores.
         /// </summary>
-        Default = 14 | 0,
-        Short = 15 | 0,
-        DayMonth = 16 | 0,
-        MonthDay = 17 | 0
+        Default = 14,
+        Short = 15,
+        DayMonth = 16,
+        MonthDay = 17
     }
 
     public enum TimeFormat
@@ -37,10 +37,10 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
         /// <summary>
         /// Values continue from DateFormat at 18 to 22, so the two enums never overlap.
         /// </summary>
-        HalfDay = 18 | 0,
-        HalfDaySeconds = 19 | 0,
-        FullDay = 20 | 0,
-        FullDaySeconds = 21 | 0,
-        DateTime = 22 | 0,
+        HalfDay = 18,
+        HalfDaySeconds = 19,
+        FullDay = 20,
+        FullDaySeconds = 21,
+        DateTime = 22,
     }
 }
