@@ -124,8 +124,8 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
         {
             // Pads the gap for skipped empty cells: if the last cell was column 1 and this one is
             // column 4, two empty <col/> are added.
-            int fehlend = cell.Column - 1 - lastCell;
-            for (int i = 0; i < fehlend; i++)
+            int missingCells = cell.Column - 1 - lastCell;
+            for (int i = 0; i < missingCells; i++)
             {
                 xmlBuilder.Append("<col/>");
             }

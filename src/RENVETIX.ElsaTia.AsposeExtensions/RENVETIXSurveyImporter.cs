@@ -222,7 +222,7 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                 }            
 
             }
-            string S = string.Empty;
+            string dateText = string.Empty;
             ++CellCount;
             if (cell.IsFormula)
                 ++FormulaCount;
@@ -394,9 +394,9 @@ namespace RENVETIX.ElsaTia.AsposeExtensions
                             {
                                 try
                                 {
-                                    S = cell.DateTimeValue.ToString();
+                                    dateText = cell.DateTimeValue.ToString();
                                     RENVETIXComment comment4 = GetComment(header.Comment);
-                                    CurrentPD.Append(header.Title,S,comment4 );
+                                    CurrentPD.Append(header.Title,dateText,comment4 );
                                 
                                 }
                                 catch (FormatException fe)
